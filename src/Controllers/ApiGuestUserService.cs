@@ -1,0 +1,6 @@
+namespace Jalvavik.Api.Auth.Identity.Controllers
+{
+    public partial class ApiGuestUserService : IApiGuestUserService
+    {
+    }
+}

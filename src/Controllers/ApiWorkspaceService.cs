@@ -1,0 +1,6 @@
+namespace Jalvavik.Api.Auth.Identity.Controllers
+{
+    public partial class ApiWorkspaceService : IApiWorkspaceService
+    {
+    }
+}

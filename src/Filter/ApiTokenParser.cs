@@ -1,0 +1,19 @@
+using System.Diagnostics.CodeAnalysis;
+using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.Extensions.Primitives;
+using Jalvavik.Core.Extensions;
+
+namespace Jalvavik.Api.Auth.Identity.Filter
+{
+    internal static class ApiTokenParser
+    {
+        public static bool GetToken(AuthorizationFilterContext context, [NotNullWhen(true)] out string? apiToken)
+        {
+            apiToken = null;
+            if (!context.HttpContext.Request.Headers.TryGetValue("x-api-token", out StringValues tokenHeader)) return false;
+
+            apiToken = tokenHeader;
+            return apiToken.IsValidStr();
+        }
+    }
+}

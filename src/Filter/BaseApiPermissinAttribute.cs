@@ -1,0 +1,90 @@
+using Microsoft.AspNetCore.Mvc.Filters;
+using Jalvavik.Api.Audit;
+using Jalvavik.Api.Auth.Identity.Abstract;
+using Jalvavik.Api.Auth.Identity.Audit;
+using Jalvavik.Api.Core.Response;
+using Jalvavik.Localization;
+
+namespace Jalvavik.Api.Auth.Identity.Filter
+{
+    /// <summary>
+    /// AllowMultiple lets several instances stack on one action, and each must pass on its own.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Class, AllowMultiple = true)]
+    public abstract class BaseApiPermissinAttribute : ActionFilterAttribute
+    {
+        private readonly string[] _targetPermissions;
+
+        public override void OnActionExecuting(ActionExecutingContext context)
+        {
+            ArgumentNullException.ThrowIfNull(context);
+            base.OnActionExecuting(context);
+            // The filter depends on something earlier in the pipeline having stored an
+            // IAuthContextMetaData under this key; without it every request is answered with a
+            // fatal response.
+            if (context.HttpContext.Items["ContextMetaData"] is IAuthContextMetaData metaData)
+            {
+                // Only POST, GET, PATCH and DELETE map to a scope; PUT, HEAD, OPTIONS and others
+                // get null and are refused below.
+                var actionScope = context.HttpContext.Request.Method switch
+                {
+                    "POST" => "C",
+                    "GET" => "R",
+                    "PATCH" => "U",
+                    "DELETE" => "D",
+                    _ => null
+                };
+
+                if (actionScope == null)
+                {
+                    // Setting Result short-circuits the action; this path is not audited.
+                    context.Result = ApiControllerResponses.FatalResponse("BaseApiPermissinAttribute.UnexpectedHttpMethodCall");
+                    return;
+                }
+                var result = IsAllowedForPermissions(metaData, _targetPermissions, actionScope);
+                var isAllowed = result.Item1;
+                var reason = result.Item2;
+
+                // The decision is audited before the result is set, so denials are recorded too;
+                // the publisher swallows its own failures, so auditing cannot change the outcome.
+                AuthAuditPublisher.TryPublish(
+                    AuditService.Instance,
+                    "permission_decision",
+                    AuditEventCategory.Access,
+                    metaData: metaData,
+                    permission: string.Join(",", _targetPermissions),
+                    decision: isAllowed ? AuditDecision.Allowed : AuditDecision.Denied,
+                    reason: isAllowed ? null : reason,
+                    tags: BuildPermissionTags(context, actionScope));
+
+                // Leaving Result unset lets the action run.
+                if (!isAllowed)
+                {
+                    context.Result = ApiControllerResponses.ForbiddenResponse(reason);
+                }
+            }
+            else
+            {
+                context.Result = ApiControllerResponses.FatalResponse("BaseApiPermissinAttribute.InvalidMetadata".Translate());
+            }
+        }
+
+        private static Dictionary<string, string> BuildPermissionTags(ActionExecutingContext context, string actionScope)
+        {
+            var request = context.HttpContext.Request;
+            return new Dictionary<string, string>
+            {
+                ["action_scope"] = actionScope,
+                ["http_method"] = request.Method,
+                ["path"] = request.Path.Value ?? string.Empty
+            };
+        }
+
+        protected abstract (bool, string) IsAllowedForPermissions(IAuthContextMetaData metaData, string[] targetPermissions, string actionScope);
+
+        public BaseApiPermissinAttribute(params string[] requiredPermissions)
+        {
+            _targetPermissions = requiredPermissions;
+        }
+    }
+}

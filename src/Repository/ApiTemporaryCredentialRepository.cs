@@ -1,0 +1,81 @@
+using Dapper.Transaction;
+using Microsoft.Extensions.DependencyInjection;
+using Jalvavik.Api.Auth.Identity.Entity;
+using Jalvavik.Api.Data;
+using System.Data;
+
+namespace Jalvavik.Api.Auth.Identity.Repository
+{
+    /// <summary>
+    /// Temporary credentials are stored per account; every call runs in its own read or write unit
+    /// of work.
+    /// </summary>
+    internal class ApiTemporaryCredentialRepository : IApiTemporaryCredentialRepository
+    {
+        private readonly IUnitOfWork<IDbTransaction> _unitOfWork;
+        public ApiTemporaryCredentialRepository([FromKeyedServices("ApiAuthUnitOfWork")] IUnitOfWork<IDbTransaction> unitOfWork)
+        {
+            _unitOfWork = unitOfWork;
+        }
+
+        public async Task<IEnumerable<TemporaryCredentialEntity>> GetAllByAccountIdAsync(string accountId)
+        {
+            var result = await _unitOfWork.ReadAsync(async transaction =>
+            {
+                // Returns an empty sequence, not null, when the account has no credentials.
+                return await transaction.QueryAsync<TemporaryCredentialEntity>("SELECT * FROM TemporaryCredential WHERE AccountId = @AccountId", new { AccountId = accountId });
+            });
+            return result;
+        }
+
+        public async Task<TemporaryCredentialEntity?> GetByIdAsync(string id)
+        {
+            var result = await _unitOfWork.ReadAsync(async transaction =>
+            {
+                // Yields null when no credential has this id.
+                return await transaction.QueryFirstOrDefaultAsync<TemporaryCredentialEntity?>("SELECT * FROM TemporaryCredential WHERE Id = @Id", new { Id = id });
+            });
+            return result;
+        }
+
+        /// <summary>
+        /// The entity is passed as the parameter object, so its property names must match the
+        /// placeholders. Returns the affected row count.
+        /// </summary>
+        public async Task<int> CreateAsync(TemporaryCredentialEntity entity)
+        {
+            var query = @"
+            INSERT INTO TemporaryCredential (Id, AccountId, Label, Password, Salt, ExpiresAt, CreatedAt, UpdatedAt)
+            VALUES (@Id, @AccountId, @Label, @Password, @Salt, @ExpiresAt, @CreatedAt, @UpdatedAt)";
+
+            var result = await _unitOfWork.WriteAsync(async transaction =>
+            {
+                return await transaction.ExecuteAsync(query, entity);
+            });
+            return result;
+        }
+
+        public async Task<int> DeleteByIdAsync(string id)
+        {
+            var query = "DELETE FROM TemporaryCredential WHERE Id = @Id";
+            var result = await _unitOfWork.WriteAsync(async transaction =>
+            {
+                return await transaction.ExecuteAsync(query, new { Id = id });
+            });
+            return result;
+        }
+
+        /// <summary>
+        /// Removes every credential of the account; returns 0 when it has none.
+        /// </summary>
+        public async Task<int> DeleteByAccountIdAsync(string accountId)
+        {
+            var query = "DELETE FROM TemporaryCredential WHERE AccountId = @AccountId";
+            var result = await _unitOfWork.WriteAsync(async transaction =>
+            {
+                return await transaction.ExecuteAsync(query, new { AccountId = accountId });
+            });
+            return result;
+        }
+    }
+}
