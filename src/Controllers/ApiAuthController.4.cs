@@ -15,37 +15,6 @@ namespace Jalvavik.Api.Auth.Identity.Controllers;
 
 public partial class ApiAuthController : BaseTokenProtectedController
 {
-    /// <summary>
-    /// The caller must hold Admin access and the ApiKeys feature must be enabled.
-    /// </summary>
-    [HttpPost("account/{project}/api-keys")]
-    [ProducesResponseType(200, Type = typeof(IApiResponse<ApiCompleteAccountResponse>))]
-    [ApiRequireFeature(AuthFeatures.ApiKeys)]
-    public async Task<IActionResult> ApiCreateApiKey(string project, [FromBody] ApiApiKeyRequest request)
-    {
-        MetaData.RequireAccountAccess(AuthApiAccountType.Admin);
-
-        // The creating account is recorded as setter, and the target is null because the key does
-        // not exist yet. The setter must itself belong to the project. No workspace is bound, so
-        // the key is project-wide.
-        var constraints = new AuthOperationConstraints
-        {
-            SetterAccountId = MetaData.AccountId,
-            EntityState = AuthOperationEntityState.New,
-            TargetAccountId = null,
-            ProjectName = project,
-            AccountType = AuthApiAccountType.ApiKey,
-            Constraints = new[]
-            {
-                (SetterConstrainType.SetterHasProject, project)
-            }
-        };
-
-        // The empty workspace list is what makes this a project-level key, unlike the workspace
-        // route, which passes the single workspace from the path.
-        return (await _accountService.CreateApiKeyAsync(project, [], request, constraints)).AsActionResult();
-    }
-
     [HttpPost("account/{project}/api-keys/workspace/{workspace}")]
     [ProducesResponseType(200, Type = typeof(IApiResponse<ApiCompleteAccountResponse>))]
     [ApiRequireFeature(AuthFeatures.ApiKeys)]
@@ -68,52 +37,6 @@ public partial class ApiAuthController : BaseTokenProtectedController
         };
 
         return (await _accountService.CreateApiKeyAsync(project, [workspace], request, constraints)).AsActionResult();
-    }
-
-
-    [HttpGet("account/{project}/list")]
-    [ProducesResponseType(200, Type = typeof(IApiListResponse<ApiCompleteAccountResponse>))]
-    [ApiRequireFeature(AuthFeatures.Accounts)]
-
-    public async Task<IActionResult> ApiListAccounts(string project, [FromQuery] ApiGetAccountsRequest request)
-    {
-        MetaData.RequireAccountAccess(AuthApiAccountType.Admin);
-
-        return (await _accountService.GetAccountsAsync(
-            await _authConfigurator.ValidateProjectForTypeAsync(project, MetaData.AccountType),
-            MetaData.AccountId,
-            [.. _authConfigurator.GetTargetAccountTypesFor(project, MetaData.AccountType)
-                .Where(type => !request.AccountTypes.Any() || request.AccountTypes.Contains(type.ToString(), StringComparer.OrdinalIgnoreCase))
-            ],
-            request)).AsActionResult();
-    }
-
-    [HttpGet("account/{project}/list/by-workspace/{workspaceName}")]
-    [ProducesResponseType(200, Type = typeof(IApiListResponse<ApiCompleteAccountResponse>))]
-    [ApiRequiredPermission("Permissions", "ListAccounts")]
-    [ApiRequiredPermission("Permissions", "Accounts")]
-    [ApiRequireFeature(AuthFeatures.Accounts)]
-    public async Task<IActionResult> ApiListAccountsByWorkspace(string project, string workspaceName, [FromQuery] ApiGetAccountsRequest request)
-    {
-        MetaData.RequireAccountAccess(AuthApiAccountType.Admin);
-
-        // Validation runs before the type lookup; only the validated project is passed to the
-        // service, while the lookup uses the raw route value.
-        var validatedProject = await _authConfigurator.ValidateProjectForTypeAsync(project, MetaData.AccountType);
-
-        // An empty AccountTypes filter keeps every type the caller may target. A non-empty filter
-        // narrows that set by case-insensitive name, so it never widens it. Names that match no
-        // allowed type are dropped silently, and if none match the list is empty.
-        var targetAccountTypes = _authConfigurator.GetTargetAccountTypesFor(project, MetaData.AccountType)
-            .Where(type => !request.AccountTypes.Any() || request.AccountTypes.Contains(type.ToString(), StringComparer.OrdinalIgnoreCase))
-            .ToList();
-
-        return (await _accountService.GetAccountsByWorkspaceAsync(
-            workspaceName,
-            targetAccountTypes,
-            validatedProject,
-            MetaData.AccountId,
-            request)).AsActionResult();
     }
 
     /// <summary>

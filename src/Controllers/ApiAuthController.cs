@@ -5,8 +5,6 @@ using Jalvavik.Api.Auth.Identity.Dto;
 using Jalvavik.Api.Auth.Identity.Filter;
 using Jalvavik.Api.Auth.Identity.Services;
 using Jalvavik.Api.Core.Abstract;
-using Jalvavik.Api.Core.Consts;
-using Jalvavik.Api.Core.Dto;
 using Jalvavik.Api.Core.Enums;
 using Jalvavik.Api.Core.Exceptions;
 using Jalvavik.Api.Core.Extensions;

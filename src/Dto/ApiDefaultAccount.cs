@@ -21,3 +21,14 @@ public sealed class ApiDefaultAccount<TPermissions> where TPermissions : BaseApi
     /// </summary>
     public required TPermissions Permissions { get; set; }
 }
+
+/// <summary>
+/// The project, root account and optional workspace created on a new database. The workspace is
+/// placed in the new project whatever its ProjectId says, and the account is linked to it.
+/// </summary>
+public sealed class ApiDefaultAccount
+{
+    public required ApiProjectRequest Project { get; set; }
+    public required ApiCreateAccountRequest Account { get; set; }
+    public ApiWorkspaceRequest? Workspace { get; set; }
+}

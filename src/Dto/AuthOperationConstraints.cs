@@ -16,9 +16,9 @@ public sealed class AuthOperationConstraints
 
     public required string TargetAccountId { get; set; }
 
-    public required string ProjectName { get; set; }
+    public string ProjectName { get; set; }
 
-    public required AuthApiAccountType AccountType { get; set; }
+    public AuthApiAccountType AccountType { get; set; }
 
     /// <summary>
     /// Constraints apply only when the setter id is a valid UUID and at least one constraint is

@@ -4,7 +4,7 @@ namespace Jalvavik.Api.Auth.Identity.Extensions
 {
     internal static class PermissionObjectUtils
     {
-        public static (bool, string?) PermissionMatchesActionScope(this Dictionary<string, string> permissions, string actionScope, params string[] targetPermissions)
+        public static (bool match, string? message) PermissionMatchesActionScope(this Dictionary<string, string> permissions, string actionScope, params string[] targetPermissions)
         {
             foreach (var targetPermission in targetPermissions)
             {

@@ -22,7 +22,7 @@ public class ApiRequireOneOfPermissionAttribute : BaseApiPermissionAttribute
             var isFormAllowed = PermissionObjectUtils.PermissionMatchesActionScope(metaData.Permissions, actionScope,
                 [requiredPermission]);
 
-            if (isFormAllowed.isAllowed) return (true, isFormAllowed.message);
+            if (isFormAllowed.match) return (true, isFormAllowed.message);
         }
 
         // An empty list of target permissions always denies.

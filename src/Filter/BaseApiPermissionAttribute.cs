@@ -1,10 +1,15 @@
 using Microsoft.AspNetCore.Mvc.Filters;
+using Jalvavik.Api.Audit;
 using Jalvavik.Api.Auth.Identity.Abstract;
+using Jalvavik.Api.Auth.Identity.Audit;
 using Jalvavik.Api.Core.Response;
 using Jalvavik.Localization;
 
 namespace Jalvavik.Api.Auth.Identity.Filter
 {
+    /// <summary>
+    /// AllowMultiple lets several instances stack on one action, and each must pass on its own.
+    /// </summary>
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = true)]
     public abstract class BaseApiPermissionAttribute : ActionFilterAttribute
     {
@@ -23,16 +28,34 @@ namespace Jalvavik.Api.Auth.Identity.Filter
             ArgumentNullException.ThrowIfNull(context);
             base.OnActionExecuting(context);
 
+            // The filter depends on something earlier in the pipeline having stored an
+            // IAuthContextMetaData under this key; without it every request is answered with a
+            // fatal response.
             var metaData = context.HttpContext.Items["ContextMetaData"] as IAuthContextMetaData;
             if (metaData != null)
             {
                 var actionScope = ApiPermissionActionScopes.FromHttpMethod(context.HttpContext.Request.Method);
                 if (actionScope == null)
                 {
+                    // Setting Result short-circuits the action; this path is not audited.
                     context.Result = ApiControllerResponses.FatalResponse("BaseApiPermissionAttribute.UnexpectedHttpMethodCall");
                     return;
                 }
                 var (isAllowed, allowanceTimeOp) = IsAllowedForPermissions(metaData, _targetPermissions, actionScope);
+
+                // The decision is audited before the result is set, so denials are recorded too;
+                // the publisher swallows its own failures, so auditing cannot change the outcome.
+                AuthAuditPublisher.TryPublish(
+                    AuditService.Instance,
+                    "permission_decision",
+                    AuditEventCategory.Access,
+                    metaData: metaData,
+                    permission: string.Join(",", _targetPermissions),
+                    decision: isAllowed ? AuditDecision.Allowed : AuditDecision.Denied,
+                    reason: isAllowed ? null : allowanceTimeOp,
+                    tags: BuildPermissionTags(context, actionScope));
+
+                // Leaving Result unset lets the action run.
                 if (!isAllowed)
                 {
                     context.Result = ApiControllerResponses.ForbiddenResponse(allowanceTimeOp!);
@@ -46,6 +69,17 @@ namespace Jalvavik.Api.Auth.Identity.Filter
             }
         }
 
-        protected abstract (bool, string?) IsAllowedForPermissions(IAuthContextMetaData metaData, string[] targetPermissions, string actionScope);
+        private static Dictionary<string, string> BuildPermissionTags(ActionExecutingContext context, string actionScope)
+        {
+            var request = context.HttpContext.Request;
+            return new Dictionary<string, string>
+            {
+                ["action_scope"] = actionScope,
+                ["http_method"] = request.Method,
+                ["path"] = request.Path.Value ?? string.Empty
+            };
+        }
+
+        protected abstract (bool isAllowed, string message) IsAllowedForPermissions(IAuthContextMetaData metaData, string[] targetPermissions, string actionScope);
     }
 }

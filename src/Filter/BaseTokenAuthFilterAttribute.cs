@@ -53,7 +53,7 @@ public abstract class BaseTokenAuthFilterAttribute : ApiContextFilterAttribute
             return;
         }
         
-        var metadataResponse = await tokenResolver.ResolveMetatdataAsync(apitoken);
+        var metadataResponse = await tokenResolver.ResolveMetadataAsync(apitoken);
 
         // Item1 null means the token is unknown; Item2 carries the reason shown to the caller.
         if (metadataResponse.Item1 == null)

@@ -6,7 +6,6 @@ using Jalvavik.Api.Auth.Identity.Abstract;
 using Jalvavik.Api.Auth.Identity.Entity;
 using Jalvavik.Api.Data;
 using Jalvavik.Api.Data.Extensions;
-using Jalvavik.Api.Data.Tools;
 using Jalvavik.Core.Extensions;
 
 namespace Jalvavik.Api.Auth.Identity.Repository;

@@ -1,4 +1,5 @@
 using Dapper;
+using Dapper.Transaction;
 using System.Data;
 
 namespace Jalvavik.Api.Auth.Identity.Repository

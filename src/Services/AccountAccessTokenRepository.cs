@@ -1,77 +1,11 @@
 using System.Data;
 using Dapper.Transaction;
 using Microsoft.Extensions.DependencyInjection;
+using Jalvavik.Api.Auth.Identity.Entity;
+using Jalvavik.Api.Auth.Identity.Repository;
 
 namespace Jalvavik.Api.Auth.Identity.Services
 {
-
-    /// <summary>
-    /// Class AccessTokenEntity
-    /// </summary>
-    internal class AccessTokenEntity()
-    {
-        /// <summary>
-        /// Gets or sets the id.
-        /// </summary>
-        /// <value>The id.</value>
-        public string Id { get; set; }
-
-        /// <summary>
-        /// Gets or sets the account id.
-        /// </summary>
-        /// <value>The account id.</value>
-        public string AccountId { get; set; }
-
-        /// <summary>
-        /// Gets or sets the token.
-        /// </summary>
-        /// <value>The token.</value>
-        public string Token { get; set; }
-
-        /// <summary>
-        /// Gets or sets the expiry date.
-        /// </summary>
-        /// <value>The expiry date.</value>
-        public DateTime ExpiryDate { get; set; }
-
-        /// <summary>
-        /// Gets or sets the device.
-        /// </summary>
-        /// <value>The device.</value>
-        public string Device { get; set; }
-
-        /// <summary>
-        /// Gets or sets the created at.
-        /// </summary>
-        /// <value>The created at.</value>
-        public DateTime CreatedAt { get; set; }
-
-        /// <summary>
-        /// Gets or sets the updated at.
-        /// </summary>
-        /// <value>The updated at.</value>
-        public DateTime UpdatedAt { get; set; }
-    }
-
-
-    /// <summary>
-    /// Interface IApiAccessTokenRepository
-    /// </summary>
-    internal interface IApiAccessTokenRepository
-    {
-        /// <summary>
-        /// Looks up by the token string, not by Id; ExpiryDate is not checked here, so the caller
-        /// must reject an expired token.
-        /// </summary>
-        Task<AccessTokenEntity?> GetAccessTokenByTokenAsync(string token);
-        /// <summary>
-        /// An account may hold several tokens, one per row, and each carries its own Device.
-        /// </summary>
-        Task<IEnumerable<AccessTokenEntity>> GetAccessTokensByAccountIdAsync(string accountId);
-        Task<int> CreateAccessTokenAsync(AccessTokenEntity accessToken);
-        Task<int> UpdateAccessTokenAsync(AccessTokenEntity accessToken);
-        Task<int> DeleteAccessTokenAsync(string id);
-    }
 
     /// <summary>
     /// Class ApiAccessTokenRepository.

@@ -1,61 +1,11 @@
 using System.Data;
 using Dapper.Transaction;
 using Microsoft.Extensions.DependencyInjection;
+using Jalvavik.Api.Auth.Identity.Entity;
+using Jalvavik.Api.Auth.Identity.Repository;
 
 namespace Jalvavik.Api.Auth.Identity.Services
 {
-
-    /// <summary>
-    /// Class PermissionEntity
-    /// </summary>
-    internal class PermissionEntity()
-    {
-        /// <summary>
-        /// Gets or sets the id.
-        /// </summary>
-        /// <value>The id.</value>
-        public string Id { get; set; }
-
-        /// <summary>
-        /// Gets or sets the account id.
-        /// </summary>
-        /// <value>The account id.</value>
-        public string AccountId { get; set; }
-
-        /// <summary>
-        /// Gets or sets the content.
-        /// </summary>
-        /// <value>The content.</value>
-        public string Content { get; set; }
-
-        /// <summary>
-        /// Gets or sets the created at.
-        /// </summary>
-        /// <value>The created at.</value>
-        public DateTime CreatedAt { get; set; }
-
-        /// <summary>
-        /// Gets or sets the updated at.
-        /// </summary>
-        /// <value>The updated at.</value>
-        public DateTime UpdatedAt { get; set; }
-    }
-
-
-    /// <summary>
-    /// Interface IApiPermissionRepository
-    /// </summary>
-    internal interface IApiPermissionRepository
-    {
-        /// <summary>
-        /// Only the first matching row is returned, so if an account has several permission rows
-        /// the rest are not seen here.
-        /// </summary>
-        Task<PermissionEntity?> GetPermissionByAccountIdAsync(string accountId);
-        Task<int> CreatePermissionAsync(PermissionEntity permission);
-        Task<int> UpdatePermissionAsync(PermissionEntity permission);
-        Task<int> DeletePermissionAsync(string id);
-    }
 
     /// <summary>
     /// Class ApiPermissionRepository.

@@ -1,107 +1,11 @@
 using System.Data;
 using Dapper.Transaction;
 using Microsoft.Extensions.DependencyInjection;
+using Jalvavik.Api.Auth.Identity.Entity;
+using Jalvavik.Api.Auth.Identity.Repository;
 
 namespace Jalvavik.Api.Auth.Identity.Services
 {
-
-    /// <summary>
-    /// Class AccountEntity
-    /// </summary>
-    internal class AccountEntity()
-    {
-        /// <summary>
-        /// Gets or sets the id.
-        /// </summary>
-        /// <value>The id.</value>
-        public string Id { get; set; }
-
-        /// <summary>
-        /// Gets or sets the project id.
-        /// </summary>
-        /// <value>The project id.</value>
-        public string ProjectId { get; set; }
-
-        /// <summary>
-        /// Gets or sets the project name.
-        /// </summary>
-        /// <value>The project name.</value>
-        public string ProjectName { get; set; }
-
-        /// <summary>
-        /// Gets or sets the username.
-        /// </summary>
-        /// <value>The username.</value>
-        public string Username { get; set; }
-
-        /// <summary>
-        /// Gets or sets the API key.
-        /// </summary>
-        /// <value>The API key.</value>
-        public string? ApiKey { get; set; }
-
-        /// <summary>
-        /// Gets or sets the email.
-        /// </summary>
-        /// <value>The email.</value>
-        public string Email { get; set; }
-
-        /// <summary>
-        /// Gets or sets the phone number.
-        /// </summary>
-        /// <value>The phone number.</value>
-        public string? PhoneNumber { get; set; }
-
-        /// <summary>
-        /// Gets or sets the type of the account.
-        /// </summary>
-        /// <value>The type of the account.</value>
-        public string AccountType { get; set; } = "Standard";
-
-        /// <summary>
-        /// Gets or sets the is active.
-        /// </summary>
-        /// <value>The is active.</value>
-        public bool IsActive { get; set; }
-
-        /// <summary>
-        /// Gets or sets the created at.
-        /// </summary>
-        /// <value>The created at.</value>
-        public DateTime CreatedAt { get; set; }
-
-        /// <summary>
-        /// Gets or sets the updated at.
-        /// </summary>
-        /// <value>The updated at.</value>
-        public DateTime UpdatedAt { get; set; }
-    }
-
-    /// <summary>
-    /// Interface IApiAccountRepository
-    /// </summary>
-    internal interface IApiAccountRepository
-    {
-        /// <summary>
-        /// Every lookup here is scoped to one project except GetAccountByIdAsync and
-        /// DeleteAccountAsync, which match on Id alone.
-        /// </summary>
-        Task<IEnumerable<AccountEntity>> GetAllAccountsAsync(string projectId);
-        Task<AccountEntity?> GetAccountByIdAsync(string id);
-        /// <summary>
-        /// The pseudo is matched against username, email, phone number and API key, so one value
-        /// can log in by any of them.
-        /// </summary>
-        Task<AccountEntity?> GetAccountByPseudoAsync(string projectId, string pseudo);
-        /// <summary>
-        /// True when any row in the same project shares the username, email, phone number or API
-        /// key of the given account.
-        /// </summary>
-        Task<bool> CheckAccountExistAsync(AccountEntity account);
-        Task<int> CreateAccountAsync(AccountEntity account);
-        Task<int> UpdateAccountAsync(AccountEntity account);
-        Task<int> DeleteAccountAsync(string id);
-    }
 
     /// <summary>
     /// Class ApiAccountRepository.

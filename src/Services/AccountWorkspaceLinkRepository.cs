@@ -1,67 +1,11 @@
 using System.Data;
 using Dapper.Transaction;
 using Microsoft.Extensions.DependencyInjection;
+using Jalvavik.Api.Auth.Identity.Entity;
+using Jalvavik.Api.Auth.Identity.Repository;
 
 namespace Jalvavik.Api.Auth.Identity.Services
 {
-
-    /// <summary>
-    /// Class WorkspaceLinkEntity
-    /// </summary>
-    internal class WorkspaceLinkEntity()
-    {
-        /// <summary>
-        /// Gets or sets the id.
-        /// </summary>
-        /// <value>The id.</value>
-        public string Id { get; set; }
-
-        /// <summary>
-        /// Gets or sets the workspace id.
-        /// </summary>
-        /// <value>The workspace id.</value>
-        public string WorkspaceId { get; set; }
-
-        /// <summary>
-        /// Gets or sets the name of the workspace.
-        /// </summary>
-        /// <value>The name of the workspace.</value>
-        public string WorkspaceName { get; set; }
-
-        /// <summary>
-        /// Gets or sets the account id.
-        /// </summary>
-        /// <value>The account id.</value>
-        public string AccountId { get; set; }
-
-        /// <summary>
-        /// Gets or sets the created at.
-        /// </summary>
-        /// <value>The created at.</value>
-        public DateTime CreatedAt { get; set; }
-
-        /// <summary>
-        /// Gets or sets the updated at.
-        /// </summary>
-        /// <value>The updated at.</value>
-        public DateTime UpdatedAt { get; set; }
-    }
-
-
-    /// <summary>
-    /// Interface IApiWorkspaceLinkRepository
-    /// </summary>
-    internal interface IApiWorkspaceLinkRepository
-    {
-        /// <summary>
-        /// GetWorkspaceLinkByIdAsync is public on the class but not part of this interface, so
-        /// callers that hold only the interface cannot reach it.
-        /// </summary>
-        Task<IEnumerable<WorkspaceLinkEntity>> GetWorkspaceLinksByWorkspaceIdAsync(string workspaceId);
-        Task<IEnumerable<WorkspaceLinkEntity>> GetWorkspaceLinksByAccountIdAsync(string accountId);
-        Task<int> CreateWorkspaceLinkAsync(WorkspaceLinkEntity workspaceLink);
-        Task<int> DeleteWorkspaceLinkAsync(string id);
-    }
 
     /// <summary>
     /// Class ApiWorkspaceLinkRepository.

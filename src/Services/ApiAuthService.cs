@@ -10,7 +10,6 @@ using Jalvavik.Api.Core.Exceptions;
 using Jalvavik.Api.Core.Response;
 using Jalvavik.Api.Core.Response.Factory;
 using Jalvavik.Api.Core.Types;
-using Jalvavik.Api.Core;
 using Jalvavik.Core.Extensions;
 using Jalvavik.Core.Utils;
 using static Jalvavik.Localization.TranslatorExtension;
@@ -264,7 +263,7 @@ namespace Jalvavik.Api.Auth.Identity.Services
 				return ApiResponseFactory.Create(ResponseErrorCode.Success,authResult);
 			}
 
-			return ApiResponseFactory.Create(ResponseErrorCode.Unauthorized, Translate("ApiAuthService.InvalidAccessToken"));
+			return ApiResponseFactory.Create<ApiAuthResponse>(ResponseErrorCode.Unauthorized, Translate("ApiAuthService.InvalidAccessToken"));
 		}
 
 		public async Task<IApiResponse<ApiAuthResponse>> SwapTokenAsync(string currentProject,string currentToken, string targetProject)
@@ -274,13 +273,13 @@ namespace Jalvavik.Api.Auth.Identity.Services
 			var tokenResult = await _tokenService.ResolveTokenAsync(currentToken);
 			if (!tokenResult.IsApiSuccess)
 			{
-				return ApiResponseFactory.Create(ResponseErrorCode.Unauthorized, Translate("ApiAuthService.InvalidAccessToken"));
+				return ApiResponseFactory.Create<ApiAuthResponse>(ResponseErrorCode.Unauthorized, Translate("ApiAuthService.InvalidAccessToken"));
 			}
 
 			var currentAccountResult = await _accountService.GetCompleteAccountAsync(tokenResult.Response.AccountId);
 			if (!currentAccountResult.IsApiSuccess)
 			{
-				return ApiResponseFactory.Create(ResponseErrorCode.Unauthorized, Translate("ApiAuthService.InvalidAccessToken"));
+				return ApiResponseFactory.Create<ApiAuthResponse>(ResponseErrorCode.Unauthorized, Translate("ApiAuthService.InvalidAccessToken"));
 			}
 
 			// The account's Email is used as the pseudo to find the matching account in the target
@@ -378,7 +377,8 @@ namespace Jalvavik.Api.Auth.Identity.Services
 				AccountType = accountResponse.AccountType,
 				Permissions = accountResponse.Permissions,
 				LinkedWorkspaces = accountResponse.LinkedWorkspaces,
-				LinkedProjects = await GetLinkedProjectsAsync(accountResponse.Email)
+				LinkedProjects = await GetLinkedProjectsAsync(accountResponse.Email),
+				Custom = null!
 			};
 
 			metadata.Custom = await AuthConfigurator.EnrichCustomMetaDataAsync(accountResponse);

@@ -6,7 +6,7 @@ using Jalvavik.Api.Auth.Identity.Abstract;
 using Jalvavik.Api.Auth.Identity.Dto;
 using Jalvavik.Api.Auth.Identity.Entity;
 using Jalvavik.Api.Auth.Identity.Repository;
-using Jalvavik.Api.Core;
+using Enums = Jalvavik.Api.Core.Enums;
 using Jalvavik.Api.Core.Cache;
 using Jalvavik.Api.Core.Response;
 using Jalvavik.Api.Core.Response.Factory;

@@ -1,6 +1,6 @@
 using Jalvavik.Api.Auth.Identity.Dto;
 using Jalvavik.Api.Auth.Identity.Repository;
-using Jalvavik.Api.Core;
+using Enums = Jalvavik.Api.Core.Enums;
 using Jalvavik.Core.Mapper;
 using Jalvavik.Api.Core.Response;
 using Jalvavik.Api.Core.Response.Factory;

@@ -1,70 +1,11 @@
 using System.Data;
 using Dapper.Transaction;
 using Microsoft.Extensions.DependencyInjection;
+using Jalvavik.Api.Auth.Identity.Entity;
+using Jalvavik.Api.Auth.Identity.Repository;
 
 namespace Jalvavik.Api.Auth.Identity.Services
 {
-
-    /// <summary>
-    /// Class ProjectEntity
-    /// </summary>
-    internal class ProjectEntity()
-    {
-        /// <summary>
-        /// Gets or sets the id.
-        /// </summary>
-        /// <value>The id.</value>
-        public string Id { get; set; }
-
-        /// <summary>
-        /// Gets or sets the name.
-        /// </summary>
-        /// <value>The name.</value>
-        public string Name { get; set; }
-
-        /// <summary>
-        /// Gets or sets the description.
-        /// </summary>
-        /// <value>The description.</value>
-        public string? Description { get; set; }
-
-        /// <summary>
-        /// Gets or sets the is active.
-        /// </summary>
-        /// <value>The is active.</value>
-        public bool IsActive { get; set; }
-
-        /// <summary>
-        /// Gets or sets the created at.
-        /// </summary>
-        /// <value>The created at.</value>
-        public DateTime CreatedAt { get; set; }
-
-        /// <summary>
-        /// Gets or sets the updated at.
-        /// </summary>
-        /// <value>The updated at.</value>
-        public DateTime UpdatedAt { get; set; }
-    }
-
-    /// <summary>
-    /// Interface IApiProjectRepository
-    /// </summary>
-    internal interface IApiProjectRepository
-    {
-        /// <summary>
-        /// Projects are the top scope; accounts and workspaces are filtered by ProjectId.
-        /// </summary>
-        Task<IEnumerable<ProjectEntity>> GetAllProjectsAsync();
-        /// <summary>
-        /// Returns the first project with this name, so if names repeat only one of them is found.
-        /// </summary>
-        Task<ProjectEntity?> GetProjectByNameAsync(string name);
-        Task<ProjectEntity?> GetProjectByIdAsync(string id);
-        Task<int> CreateProjectAsync(ProjectEntity project);
-        Task<int> UpdateProjectAsync(ProjectEntity project);
-        Task<int> DeleteProjectAsync(string id);
-    }
 
     /// <summary>
     /// Class ApiProjectRepository.

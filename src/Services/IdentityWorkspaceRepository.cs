@@ -1,78 +1,11 @@
 using System.Data;
 using Dapper.Transaction;
 using Microsoft.Extensions.DependencyInjection;
+using Jalvavik.Api.Auth.Identity.Entity;
+using Jalvavik.Api.Auth.Identity.Repository;
 
 namespace Jalvavik.Api.Auth.Identity.Services
 {
-
-    /// <summary>
-    /// Class WorkspaceEntity
-    /// </summary>
-    internal class WorkspaceEntity()
-    {
-        /// <summary>
-        /// Gets or sets the id.
-        /// </summary>
-        /// <value>The id.</value>
-        public string Id { get; set; }
-
-        /// <summary>
-        /// Gets or sets the project id.
-        /// </summary>
-        /// <value>The project id.</value>
-        public string ProjectId { get; set; }
-
-        /// <summary>
-        /// Gets or sets the name.
-        /// </summary>
-        /// <value>The name.</value>
-        public string Name { get; set; }
-
-        /// <summary>
-        /// Gets or sets the description.
-        /// </summary>
-        /// <value>The description.</value>
-        public string? Description { get; set; }
-
-        /// <summary>
-        /// Gets or sets the is active.
-        /// </summary>
-        /// <value>The is active.</value>
-        public bool IsActive { get; set; }
-
-        /// <summary>
-        /// Gets or sets the created at.
-        /// </summary>
-        /// <value>The created at.</value>
-        public DateTime CreatedAt { get; set; }
-
-        /// <summary>
-        /// Gets or sets the updated at.
-        /// </summary>
-        /// <value>The updated at.</value>
-        public DateTime UpdatedAt { get; set; }
-    }
-
-    /// <summary>
-    /// Interface IApiWorkspaceRepository
-    /// </summary>
-    internal interface IApiWorkspaceRepository
-    {
-        /// <summary>
-        /// Workspaces belong to one project; list and name lookups are scoped to it, while Id
-        /// lookups are not.
-        /// </summary>
-        Task<IEnumerable<WorkspaceEntity>> GetAllWorkspacesAsync(string projectId);
-        Task<WorkspaceEntity?> GetWorkspaceByIdAsync(string id);
-        /// <summary>
-        /// The name is looked up within one project, so two projects can each hold a workspace of
-        /// the same name.
-        /// </summary>
-        Task<WorkspaceEntity?> GetWorkspaceByNameAsync(string projectId, string name);
-        Task<int> CreateWorkspaceAsync(WorkspaceEntity workspace);
-        Task<int> UpdateWorkspaceAsync(WorkspaceEntity workspace);
-        Task<int> DeleteWorkspaceAsync(string id);
-    }
 
     /// <summary>
     /// Class ApiWorkspaceRepository.

@@ -1,0 +1,6 @@
+#!/usr/bin/env bash
+# Builds the solution and runs the tests.
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet build Security.slnx
+dotnet test tests/Jalvavik.Api.Auth.Identity.Tests.csproj --no-build
