@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
-# Builds the solution and runs the tests.
+# Sets up the databases (db.sh), builds the solution and runs the tests.
 set -euo pipefail
 cd "$(dirname "$0")"
+bash db.sh
 dotnet build Security.slnx
 dotnet test tests/Jalvavik.Api.Auth.Identity.Tests.csproj --no-build

@@ -1,5 +1,6 @@
 using Dapper.Transaction;
 using Jalvavik.Api.Auth.Identity.Data.PostgreSql.Migrations;
+using Jalvavik.Api.Auth.Identity.Data.CodeMigrations;
 using Jalvavik.Api.Data.Migration;
 using Jalvavik.Monitoring.Abstract;
 using System.Data;
@@ -36,6 +37,8 @@ internal class AuthApiDataPostgreSqlMigrator : BaseDapperPostgreSqlDataMigrator
         AddCase(new PostgreSqlUniqueWorkspaceLinksMigrationCase());
 
         AddCase(new PostgreSqlAddTemporaryCredentialTableMigrationCase());
+
+        AddCase(new ApiAuthSetRootAccountMigrationCase());
 
         AddCase(new PostgreSqlAddProjectMetadataMigrationCase());
 
