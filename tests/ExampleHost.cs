@@ -1,7 +1,9 @@
 using System.Data.Common;
+using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Dapper;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using MySqlConnector;
 using Npgsql;
@@ -25,22 +27,28 @@ public sealed class ExampleHost : IAsyncDisposable
 
     public string Driver { get; }
     public string Database { get; }
+    private readonly Action<IWebHostBuilder>? _configure;
     private WebApplicationFactory<Program>? _factory;
+    private WebApplicationFactory<Program>? _app;
 
-    private ExampleHost(string driver, string database)
+    private ExampleHost(string driver, string database, Action<IWebHostBuilder>? configure)
     {
         Driver = driver;
         Database = database;
+        _configure = configure;
     }
 
     public HttpClient Client { get; private set; } = null!;
 
-    public IServiceProvider Services => _factory!.Services;
+    public IServiceProvider Services => _app!.Services;
 
-    /// <summary>Creates a new database and starts the example host on it.</summary>
-    public static async Task<ExampleHost> StartNewAsync(string driver)
+    /// <summary>
+    /// Creates a new database and starts the example host on it; configure, when given, adds the
+    /// test's own host parts (services, controllers) to the example's.
+    /// </summary>
+    public static async Task<ExampleHost> StartNewAsync(string driver, Action<IWebHostBuilder>? configure = null)
     {
-        var host = new ExampleHost(driver, "auth_test_" + Guid.NewGuid().ToString("N")[..12]);
+        var host = new ExampleHost(driver, "auth_test_" + Guid.NewGuid().ToString("N")[..12], configure);
         await using (var server = OpenServer(driver, null))
             await server.ExecuteAsync($"CREATE DATABASE {host.Database}");
         host.Start();
@@ -60,7 +68,8 @@ public sealed class ExampleHost : IAsyncDisposable
         Environment.SetEnvironmentVariable(Driver == "MySql" ? "Auth__MySqlConnection" : "Auth__PostgreSqlConnection", ConnectionString(Driver, Database));
         Environment.SetEnvironmentVariable("Auth__RootPassword", RootPassword);
         _factory = new WebApplicationFactory<Program>();
-        Client = _factory.CreateClient();
+        _app = _configure == null ? _factory : _factory.WithWebHostBuilder(_configure);
+        Client = _app.CreateClient();
     }
 
     private static string ConnectionString(string driver, string? database) =>
@@ -80,6 +89,22 @@ public sealed class ExampleHost : IAsyncDisposable
         var body = await response.Content.ReadFromJsonAsync<JsonElement>();
         Assert.True(response.IsSuccessStatusCode, body.ToString());
         return body.GetProperty("response").GetProperty("token").GetProperty("token").GetString()!;
+    }
+
+    /// <summary>
+    /// Sends a request (body as JSON when given) with an optional access token (x-api-token) or API key
+    /// (x-api-key) and answers the status and the JSON body (default when there is none).
+    /// </summary>
+    public async Task<(HttpStatusCode Status, JsonElement Body)> SendAsync(HttpMethod method, string path, object? body = null,
+        string? token = null, string? apiKey = null)
+    {
+        using var request = new HttpRequestMessage(method, Base + path);
+        if (body != null) request.Content = JsonContent.Create(body);
+        if (token != null) request.Headers.Add("x-api-token", token);
+        if (apiKey != null) request.Headers.Add("x-api-key", apiKey);
+        using var response = await Client.SendAsync(request);
+        var text = await response.Content.ReadAsStringAsync();
+        return (response.StatusCode, text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone());
     }
 
     public async ValueTask DisposeAsync()

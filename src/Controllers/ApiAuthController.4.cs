@@ -44,8 +44,7 @@ public partial class ApiAuthController : BaseTokenProtectedController
     /// </summary>
     [HttpPost("account/{project}/{accountType}/{accountId}/workspace/{workspace}/attach")]
     [ProducesResponseType(200, Type = typeof(IApiResponseMessage))]
-    [ApiRequiredPermission("Permissions", "Accounts")]
-    [ApiRequiredPermission("Permissions", "AttachWorkspace")]
+    [ApiRequiredPermission("Accounts", "Workspaces")]
     [ApiRequireFeature(AuthFeatures.Accounts)]
     public async Task<IActionResult> ApiAttachWorkspace(string project, string accountId, string workspace)
     {
@@ -57,7 +56,7 @@ public partial class ApiAuthController : BaseTokenProtectedController
 
     [HttpPost("account/{project}/{accountType}/workspace/{workspace}")]
     [ProducesResponseType(200, Type = typeof(IApiResponse<ApiCompleteAccountResponse>))]
-    [ApiRequiredPermission("Permissions", "Accounts")]
+    [ApiRequiredPermission("Accounts")]
     [ApiRequireFeature(AuthFeatures.Accounts)]
     public async Task<IActionResult> ApiCreateWorkspaceAccount(string project, string accountType, string workspace, [FromBody] ApiCreateAccountRequest request)
     {
@@ -94,7 +93,7 @@ public partial class ApiAuthController : BaseTokenProtectedController
 
     [HttpPost("account/{project}/{accountType}")]
     [ProducesResponseType(200, Type = typeof(IApiResponse<ApiCompleteAccountResponse>))]
-    [ApiRequiredPermission("Permissions", "Accounts")]
+    [ApiRequiredPermission("Accounts")]
     [ApiRequireFeature(AuthFeatures.Accounts)]
     public async Task<IActionResult> ApiCreateAccount(string project, string accountType, [FromBody] ApiCreateAccountRequest request)
     {
