@@ -24,7 +24,8 @@ public class SwaggerGenOptionsPostConfiguration(string[] excludedActions) : IPos
                     // controllers in different namespaces are excluded together.
                     return
                         !_excludedActions
-                            .Contains($"{mi.DeclaringType?.Name}.{mi.Name}");
+                            .Contains($"{mi.DeclaringType?.Name}.{mi.Name}")
+                        && (oldPredicate?.Invoke(docName, apiDesc) ?? true);
                 }
                 else
                     return oldPredicate?.Invoke(docName, apiDesc) ?? true;

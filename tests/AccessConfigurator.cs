@@ -5,6 +5,9 @@ using Jalvavik.Api.Auth.Identity.Dependency;
 using Jalvavik.Api.Auth.Identity.Dto;
 using Jalvavik.Api.Auth.Identity.Filter;
 using Jalvavik.Api.Core.Controllers;
+using Jalvavik.Api.Core.Enums;
+using Jalvavik.Api.Core.Response;
+using Jalvavik.Api.Core.Response.Factory;
 using Jalvavik.Api.Data;
 using Jalvavik.Api.Data.Provider;
 using Microsoft.AspNetCore.Hosting;
@@ -17,7 +20,7 @@ namespace Jalvavik.Api.Auth.Identity.Tests;
 
 /// <summary>
 /// The example's settings without the AuthStats and GuestAccount features; standard accounts hold
-/// only Workspaces with the scope "RU".
+/// only Workspaces with the scope "RU", API keys Workspaces "R"; emails must be of example.com.
 /// </summary>
 public sealed class AccessConfigurator : BaseApiAuthConfigurator<ExamplePermissions>
 {
@@ -67,13 +70,19 @@ public sealed class AccessConfigurator : BaseApiAuthConfigurator<ExamplePermissi
     public override Dictionary<AuthApiAccountType, Dictionary<string, string>> GetPermissionMap(string projectName) => new()
     {
         [AuthApiAccountType.Standard] = new() { ["Workspaces"] = "RU" },
+        [AuthApiAccountType.ApiKey] = new() { ["Workspaces"] = "R" },
     };
+
+    public override Task<IApiResponseMessage> ValidateAccountEmailAsync(string projectName, string email) =>
+        Task.FromResult(email.EndsWith("@example.com")
+            ? ApiResponseFactory.Create(ResponseErrorCode.Success)
+            : ApiResponseFactory.Create(ResponseErrorCode.ValidationError, "Only example.com addresses"));
 }
 
 /// <summary>A host's controller: one permission on every HTTP method, all-of and one-of forms.</summary>
 public sealed class AccessRulesController : BaseTokenProtectedController
 {
-    [AcceptVerbs("GET", "POST", "PUT", "PATCH", "DELETE", Route = "scope")]
+    [AcceptVerbs("GET", "POST", "PUT", "PATCH", "DELETE", "OPTIONS", Route = "scope")]
     [ApiRequiredPermission("Workspaces")]
     public IActionResult Scope() => Ok();
 

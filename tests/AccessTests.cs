@@ -237,6 +237,36 @@ public class AccessRulesTests(AccessRulesHost rules) : IClassFixture<AccessRules
             if (!allowed) Assert.Equal("Invalid Access level, missing rights: " + scope, message);
             Assert.Equal(HttpStatusCode.OK, (await CallAsync(method, "/scope", rules.Root)).Status);
         }
+        // A method with no scope is refused before any permission is weighed, root too.
+        Assert.Equal((HttpStatusCode.InternalServerError, "Unexpected HTTP method call"), await CallAsync("OPTIONS", "/scope", rules.Root));
+    }
+
+    [Fact]
+    public async Task ApiKeyCallsWithThePermissionsItWasGiven()
+    {
+        var (status, body) = await rules.Host.SendAsync(HttpMethod.Post, "/apiKey/default/create", new { alias = "rules-key" }, rules.Root);
+        Assert.Equal(HttpStatusCode.OK, status);
+        var key = body.GetProperty("response").GetProperty("apiKey").GetString()!;
+
+        foreach (var (method, expected) in new[] { (HttpMethod.Get, HttpStatusCode.OK), (HttpMethod.Patch, HttpStatusCode.Forbidden) })
+        {
+            using var request = new HttpRequestMessage(method, Rules + "/scope");
+            request.Headers.Add("x-api-key", key);
+            Assert.Equal(expected, (await rules.Host.Client.SendAsync(request)).StatusCode);
+        }
+    }
+
+    [Fact]
+    public async Task AccountEmailsAreValidatedByTheConfigurator()
+    {
+        var (status, body) = await rules.Host.SendAsync(HttpMethod.Post, "/account/default/create?accountType=standard",
+            new { username = "mailer", email = "mailer@other.org", password = "secret-2" }, rules.Root);
+        Assert.Equal(HttpStatusCode.BadRequest, status);
+        Assert.Equal("Only example.com addresses", SignInHosts.Message(body));
+
+        var id = await SignInHosts.CreateAccountAsync(rules.Host, rules.Root, "default", "standard", "mailer", "secret-2", "Mailer@Example.com");
+        Assert.Equal(HttpStatusCode.BadRequest, (await rules.Host.SendAsync(HttpMethod.Post, $"/account/default/update/{id}",
+            new { username = "mailer", email = "mailer@other.org" }, rules.Root)).Status);
     }
 
     [Fact]

@@ -244,6 +244,8 @@ public partial class ApiAuthController : BaseTokenProtectedController
                 "ApiAuthController.ApiSetPermissionsForAccount",
                 "ApiAuthController.ApiSetOwnAccountCredentials",
                 "ApiAuthController.ApiSetOwnTargetAccountTypes",
+                "ApiAuthController.ApiCreateWorkspaceAccount",
+                "ApiAuthController.ApiAttachWorkspace",
             ],
 
             AuthFeatures.GuestAccount =>
@@ -257,6 +259,7 @@ public partial class ApiAuthController : BaseTokenProtectedController
                 "ApiAuthController.ApiGetApiKeyDetails",
                 "ApiAuthController.ApiCreateApiKey",
                 "ApiAuthController.ApiUpdateApiKey",
+                "ApiAuthController.ApiCreateWorkspaceApiKey",
             ],
 
             AuthFeatures.TemporaryCredentials =>

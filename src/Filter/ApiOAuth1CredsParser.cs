@@ -100,8 +100,8 @@ namespace Jalvavik.Api.Auth.Identity.Filter
             List<KeyValuePair<string, string>> parameters)
         {
             var sortedParams = parameters
-                .OrderBy(kv => kv.Key)
-                .ThenBy(kv => kv.Value)
+                .OrderBy(kv => kv.Key, StringComparer.Ordinal)
+                .ThenBy(kv => kv.Value, StringComparer.Ordinal)
                 .Select(kv => Uri.EscapeDataString(kv.Key) + "=" + Uri.EscapeDataString(kv.Value));
 
             var paramString = string.Join("&", sortedParams);

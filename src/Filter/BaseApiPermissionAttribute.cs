@@ -38,7 +38,7 @@ namespace Jalvavik.Api.Auth.Identity.Filter
                 if (actionScope == null)
                 {
                     // Setting Result short-circuits the action; this path is not audited.
-                    context.Result = ApiControllerResponses.FatalResponse("BaseApiPermissionAttribute.UnexpectedHttpMethodCall");
+                    context.Result = ApiControllerResponses.FatalResponse("BaseApiPermissionAttribute.UnexpectedHttpMethodCall".Translate());
                     return;
                 }
                 var (isAllowed, allowanceTimeOp) = IsAllowedForPermissions(metaData, _targetPermissions, actionScope);

@@ -309,7 +309,7 @@ internal class ApiAccountService : IApiAccountService
         return getAccountResult;
     }
 
-    public async Task<IApiResponse<ApiCompleteAccountResponse>> CreateApiKeyAsync(string project, string[] workspaces, ApiApiKeyRequest request, AuthOperationConstraints setterConstraints)
+    public async Task<IApiResponse<ApiCompleteAccountResponse>> CreateApiKeyAsync(string project, string[]? workspaces, ApiApiKeyRequest request, AuthOperationConstraints? setterConstraints)
     {
         var constraintsCheckResult  = (await ValidateConstraintsAsync(setterConstraints));
 
@@ -336,7 +336,7 @@ internal class ApiAccountService : IApiAccountService
             return getAccountResult;
         }
 
-        if(workspaces.Any())
+        if(workspaces?.Any() == true)
         {
             foreach(var workspace in workspaces)
             {
@@ -1114,11 +1114,12 @@ internal class ApiAccountService : IApiAccountService
         }
 
         string? workspaceId = null;
+        WorkspaceEntity? workspaceEntity = null;
         // The workspace is optional. When it is named but not found, the whole batch is rejected
         // rather than created without links.
         if(workspace.IsValidStr())
         {
-            var workspaceEntity = await _workspaceRepository.GetWorkspaceByNameAsync(projectEntity.Id, workspace);
+            workspaceEntity = await _workspaceRepository.GetWorkspaceByNameAsync(projectEntity.Id, workspace);
             if(workspaceEntity == null)
             {
                 return ApiResponseFactory.Create<ApiAccountBatchCreationResult>(ResponseErrorCode.ValidationError, T("ApiAccountService.WorkspaceNotFound"));
@@ -1173,9 +1174,8 @@ internal class ApiAccountService : IApiAccountService
         {
             string accountId  = Guid.NewGuid().ToString();
             string salt       = TokensUtil.GenerateSalt(16);
-            // Unlike the single-account paths, this password is hashed without Trim, so leading or
-            // trailing spaces become part of the stored hash.
-            string hashed     = TokensUtil.Hash(accountId + "-" + accountRequest.Password, salt);
+            // Trimmed as on the single-account paths and at login.
+            string hashed     = TokensUtil.Hash(accountId + "-" + accountRequest.Password?.Trim(), salt);
 
             var accountEntity = new AccountEntity
             {
@@ -1227,12 +1227,9 @@ internal class ApiAccountService : IApiAccountService
                 {
                     new ApiWorkspaceLinkResponse
                     {
-                        // The link is built in memory and never loaded, so WorkspaceName and
-                        // WorkspaceDescription hold whatever the new entity defaults to, not the
-                        // workspace's stored values.
                         WorkspaceId           = workspaceLink.WorkspaceId,
-                        WorkspaceName         = workspaceLink.WorkspaceName,
-                        WorkspaceDescription  = workspaceLink.WorkspaceDescription
+                        WorkspaceName         = workspaceEntity!.Name,
+                        WorkspaceDescription  = workspaceEntity.Description
                     }
                 };
             }
