@@ -147,9 +147,29 @@ public class ManageKeysTests(ManageKeysFixture fixture) : IClassFixture<ManageKe
         Assert.Equal(HttpStatusCode.Forbidden, (await ListAsync("main", 0, 10, s)).Status);
         Assert.Equal(HttpStatusCode.Forbidden, (await Host.SendAsync(HttpMethod.Post, "/apiKey/default/update", new { alias = "std-key", apiKey = key }, s)).Status);
         Assert.Equal(HttpStatusCode.Forbidden, (await Host.SendAsync(HttpMethod.Get, $"/apiKey/default/info/{key}", token: s)).Status);
-        // The route without a permission attribute still refuses: a standard account may not create api_key accounts.
-        Assert.Equal(HttpStatusCode.Unauthorized, (await Host.SendAsync(HttpMethod.Post, "/account/default/api-keys/workspace/main", new { alias = "std-key" }, s)).Status);
+        Assert.Equal(HttpStatusCode.Forbidden, (await Host.SendAsync(HttpMethod.Post, "/account/default/api-keys/workspace/main", new { alias = "std-key" }, s)).Status);
         Assert.Equal("root-key", Response((await Host.SendAsync(HttpMethod.Get, $"/apiKey/default/info/{key}", token: fixture.Root)).Body).GetProperty("apiKeyAlias").GetString());
+    }
+
+    [Fact]
+    public async Task KeysStayInTheirProjectAndNeedTheCreateRight()
+    {
+        // A key of another project: not found through this project's route, and this project's admin may not use that project's route.
+        Assert.Equal(HttpStatusCode.OK, (await Host.SendAsync(HttpMethod.Post, "/project", new { name = "keys-other" }, fixture.Root)).Status);
+        var otherKey = (await CreateKeyAsync("/apiKey/keys-other/create", "other-key", fixture.Root)).GetProperty("apiKey").GetString()!;
+        Assert.Equal(HttpStatusCode.NotFound, (await Host.SendAsync(HttpMethod.Get, $"/apiKey/default/info/{otherKey}", token: fixture.Admin)).Status);
+        Assert.Equal(HttpStatusCode.Forbidden, (await Host.SendAsync(HttpMethod.Get, $"/apiKey/keys-other/info/{otherKey}", token: fixture.Admin)).Status);
+        Assert.Equal(HttpStatusCode.OK, (await Host.SendAsync(HttpMethod.Get, $"/apiKey/keys-other/info/{otherKey}", token: fixture.Root)).Status);
+
+        // An admin of "main" left with ApiKeys "R" creates keys on neither workspace route.
+        var (status, body) = await Host.SendAsync(HttpMethod.Post, "/account/default/workspace/main/create?accountType=admin",
+            new { username = "readkeys", email = "readkeys@example.com", password = "readkeys-password" }, fixture.Root);
+        Assert.True(status == HttpStatusCode.OK, body.ToString());
+        var id = Response(body).GetProperty("accountId").GetString();
+        Assert.Equal(HttpStatusCode.OK, (await Host.SendAsync(HttpMethod.Post, $"/account/default/permission/{id}", new { permissions = new { ApiKeys = "R" } }, fixture.Root)).Status);
+        var reader = await Host.LoginAsync("readkeys", "readkeys-password");
+        Assert.Equal(HttpStatusCode.Forbidden, (await Host.SendAsync(HttpMethod.Post, "/account/default/api-keys/workspace/main", new { alias = "read-key" }, reader)).Status);
+        Assert.Equal(HttpStatusCode.Forbidden, (await Host.SendAsync(HttpMethod.Post, "/apiKey/default/workspace/main/create", new { alias = "read-key" }, reader)).Status);
     }
 
     private static async Task<HttpStatusCode> LoginStatusAsync(ExampleHost host, string pseudo, string password) =>

@@ -50,7 +50,7 @@ public abstract class BasApiAuthConfigurator<TPermissions>: IApiAuthConfigurator
 
         try
         {
-            var jsonDocument = JsonDocument.Parse(json);
+            using var jsonDocument = JsonDocument.Parse(json);
             var root = jsonDocument.RootElement;
 
             foreach (var property in root.EnumerateObject())
@@ -63,9 +63,7 @@ public abstract class BasApiAuthConfigurator<TPermissions>: IApiAuthConfigurator
             }
 
             var properties = typeof(TPermissions).GetProperties();
-            // The loop stops one short of the last property, so the last property of TPermissions
-            // is never required or checked here.
-            for (var i = 0; i < properties.Length - 1; i++){
+            for (var i = 0; i < properties.Length; i++){
                 if (!parsedPermissions.TryGetValue(PermissionStrExtension.GetCompareStr(properties[i].Name, strictCompare), out var scope)){
                     return (false, "Expected " + properties[i].Name);
                 }
@@ -89,7 +87,7 @@ public abstract class BasApiAuthConfigurator<TPermissions>: IApiAuthConfigurator
             // ToDictionary throws if two permission property names map to the same compare string,
             // which is reported as a parse failure by the catch below.
             var properties = typeof(TPermissions).GetProperties().ToDictionary(property => PermissionStrExtension.GetCompareStr(property.Name, strictCompare));
-            var jsonDocument = JsonDocument.Parse(json);
+            using var jsonDocument = JsonDocument.Parse(json);
             var root = jsonDocument.RootElement;
             foreach (var property in root.EnumerateObject()){
                 if (!properties.TryGetValue(PermissionStrExtension.GetCompareStr(property.Name, strictCompare), out var _)){

@@ -119,7 +119,8 @@ public abstract class BaseApiAuthConfigurator<TPermissions> : IApiAuthConfigurat
 
             // Only the top-level object's properties are checked. A root that is not an object
             // throws, and the catch reports that as a parse failure.
-            var root = JsonDocument.Parse(json).RootElement;
+            using var document = JsonDocument.Parse(json);
+            var root = document.RootElement;
 
             // Iterate over each property in the JSON object
             foreach (var reqProperty in root.EnumerateObject())

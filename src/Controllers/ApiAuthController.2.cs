@@ -7,6 +7,7 @@ using Jalvavik.Api.Core.Abstract;
 using Jalvavik.Api.Core.Response;
 using Jalvavik.Api.Core.Response.Factory;
 using Jalvavik.Core.Extensions;
+using Jalvavik.Localization;
 using System.ComponentModel.DataAnnotations;
 using System.Security.Cryptography;
 
@@ -249,6 +250,8 @@ namespace Jalvavik.Api.Auth.Identity.Controllers
         [ProducesResponseType(200, Type = typeof(IApiResponse<ApiCompleteAccountResponse>))]
         public async Task<IActionResult> ApiCreateApiKeyByWorkspace(string project, string workspace, ApiApiKeyRequest request)
         {
+            MetaData.RequireAccountAccess(AuthApiAccountType.Admin);
+
             var constraints = new AuthOperationConstraints()
             {
                 SetterAccountId = MetaData.AccountId,
@@ -301,7 +304,19 @@ namespace Jalvavik.Api.Auth.Identity.Controllers
         [ProducesResponseType(200, Type = typeof(IApiResponse<ApiCompleteAccountResponse>))]
         public async Task<IActionResult> ApiGetApiKeyDetails(string project, string apiKey)
         {
-            return (await _accountService.GetApiKeyDetailsAsync(apiKey)).AsActionResult();
+            // As on the update routes, the caller (unless root) and the key must both belong to
+            // the project in the route; a key of another project is not found there.
+            if (MetaData.AccountType != AuthApiAccountType.Root)
+            {
+                MetaData.ValidateProjectLink(project);
+            }
+
+            var accountInfo = await _accountService.GetApiKeyDetailsAsync(apiKey);
+            if (accountInfo.IsApiSuccess && accountInfo.Response!.Project != project)
+            {
+                return ApiResponseFactory.Create<ApiCompleteAccountResponse>(Core.Enums.ResponseErrorCode.NotFound, "ApiAccountService.ApiKeyNotFound".Translate()).AsActionResult();
+            }
+            return accountInfo.AsActionResult();
         }
 
 

@@ -17,9 +17,13 @@ public partial class ApiAuthController : BaseTokenProtectedController
 {
     [HttpPost("account/{project}/api-keys/workspace/{workspace}")]
     [ProducesResponseType(200, Type = typeof(IApiResponse<ApiCompleteAccountResponse>))]
+    [ApiRequiredPermission("ApiKeys")]
     [ApiRequireFeature(AuthFeatures.ApiKeys)]
     public async Task<IActionResult> ApiCreateWorkspaceApiKey(string project, string workspace, [FromBody] ApiApiKeyRequest request)
     {
+        // As on the project route, only admins may create keys.
+        MetaData.RequireAccountAccess(AuthApiAccountType.Admin);
+
         // Both constraints apply, so the setter must belong to the project and also to this
         // workspace before a key bound to it is created.
         var constraints = new AuthOperationConstraints

@@ -14,7 +14,8 @@ namespace Jalvavik.Api.Auth.Identity.Extensions
             if (json.IsValidStr())
             {
                 var jsonDocumentOptions = new JsonDocumentOptions();
-                var element = JsonDocument.Parse(json, jsonDocumentOptions).RootElement;
+                using var document = JsonDocument.Parse(json, jsonDocumentOptions);
+                var element = document.RootElement;
 
                 foreach (var prop in element.EnumerateObject())
                 {

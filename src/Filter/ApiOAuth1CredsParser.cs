@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Primitives;
 using Jalvavik.Api.Auth.Tokens;
 using Jalvavik.Api.Auth.Identity.Extensions;
@@ -41,13 +42,39 @@ namespace Jalvavik.Api.Auth.Identity.Filter
             var validSignature = ComputeHMACSHA(baseString, signingKey, parameters["oauth_signature_method"].ToLower());
 
             allParams.GetObjectLogAttributes();
-            if (CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(validSignature), Encoding.UTF8.GetBytes(signature)))
+            if (CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(validSignature), Encoding.UTF8.GetBytes(signature)) && IsFirstUse(parameters))
             {
                 apiToken = parameters["oauth_consumer_key"];
                 return true;
             }
             return false;
         }
+        /// <summary>
+        /// A signed request is taken once (RFC 5849 3.3): its timestamp must lie within the window
+        /// around now, and its nonce must not have come before with the same key and timestamp.
+        /// </summary>
+        private static bool IsFirstUse(Dictionary<string, string> parameters)
+        {
+            var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            if (!parameters.TryGetValue("oauth_timestamp", out var timestamp) || !long.TryParse(timestamp, out var seconds) ||
+                seconds < now - TimestampWindowSeconds || seconds > now + TimestampWindowSeconds ||
+                !parameters.TryGetValue("oauth_nonce", out var nonce))
+                return false;
+
+            lock (UsedNonces)
+            {
+                var key = $"{parameters["oauth_consumer_key"]}&{timestamp}&{nonce}";
+                if (UsedNonces.TryGetValue(key, out _)) return false;
+                UsedNonces.Set(key, true, DateTimeOffset.FromUnixTimeSeconds(seconds + TimestampWindowSeconds));
+                return true;
+            }
+        }
+
+        private const long TimestampWindowSeconds = 300;
+
+        // Nonces of accepted requests, each kept until its timestamp leaves the window.
+        private static readonly MemoryCache UsedNonces = new(new MemoryCacheOptions());
+
         private static Dictionary<string, string>? GetOAuthParameters(HttpRequest request, out string? signature)
         {
             signature = null;
@@ -83,7 +110,8 @@ namespace Jalvavik.Api.Auth.Identity.Filter
             }
 
             if (!request.Query.TryGetValue("oauth_consumer_key", out StringValues key0) ||
-                !request.Query.TryGetValue("oauth_signature", out StringValues value0)) return null;
+                !request.Query.TryGetValue("oauth_signature", out StringValues value0) ||
+                !request.Query.ContainsKey("oauth_signature_method")) return null;
 
             foreach (var q in request.Query)
             {
