@@ -277,6 +277,7 @@ public class ManageAccountsTests : IClassFixture<AccountsHostFixture>
             new { permissions = new Dictionary<string, string> { ["Accounts"] = "R" } })).Status);
         Assert.Equal(HttpStatusCode.Forbidden, (await Send(HttpMethod.Get, $"/account/default/permission/{_f.RootId}", _f.AdminToken)).Status);
         Assert.Equal(HttpStatusCode.NotFound, (await Send(HttpMethod.Get, $"/account/default/permission/{Guid.NewGuid()}", _f.RootToken)).Status);
+        Assert.Equal(HttpStatusCode.NotFound, (await Send(HttpMethod.Get, $"/account/default/permission/{_f.OtherProjectAccountId}", _f.RootToken)).Status);
     }
 
     [Fact]

@@ -187,6 +187,11 @@ public class ManageProjectsTests(ManageProjectsFixture fixture) : IClassFixture<
 
         // The refused second one was not stored.
         Assert.Single(Response((await Host.SendAsync(HttpMethod.Get, "/workspace/default/list", token: fixture.Root)).Body).EnumerateArray(), w => w.GetProperty("name").GetString() == "ops");
+        // Renaming another workspace to that name is refused too; keeping its own name is not.
+        Assert.Equal(HttpStatusCode.OK, (await Host.SendAsync(HttpMethod.Post, "/workspace", new { name = "ops2", description = "ops two", projectId }, fixture.Root)).Status);
+        var ops2 = Response((await Host.SendAsync(HttpMethod.Get, "/workspace/default/ops2", token: fixture.Root)).Body).GetProperty("id").GetString();
+        Assert.Equal(HttpStatusCode.Conflict, (await Host.SendAsync(HttpMethod.Patch, $"/workspace/{ops2}", new { name = "ops", description = "ops two", projectId }, fixture.Root)).Status);
+        Assert.Equal(HttpStatusCode.OK, (await Host.SendAsync(HttpMethod.Patch, $"/workspace/{ops2}", new { name = "ops2", description = "still two", projectId }, fixture.Root)).Status);
 
         Assert.Equal(HttpStatusCode.NotFound, (await Host.SendAsync(HttpMethod.Get, "/workspace/nosuchproject/list", token: fixture.Root)).Status);
         Assert.Equal(HttpStatusCode.NotFound, (await Host.SendAsync(HttpMethod.Get, "/workspace/default/nosuchworkspace", token: fixture.Root)).Status);

@@ -138,6 +138,9 @@ public class SignInTests(SignInHosts hosts) : IClassFixture<SignInHosts>
         Assert.Equal(after, info.GetProperty("response").GetProperty("token").GetProperty("expiryDate").GetDateTime(), TimeSpan.FromSeconds(1));
         await using var db = host.OpenDatabase();
         Assert.Equal(after, await db.ExecuteScalarAsync<DateTime>("SELECT ExpiryDate FROM AccessToken WHERE Token = @token", new { token }), TimeSpan.FromSeconds(1));
+        // A second extension adds one more period, not the whole span since the token was created.
+        (status, body) = await host.SendAsync(HttpMethod.Post, "/token/extend", token: token);
+        Assert.InRange(body.GetProperty("response").GetProperty("expiryDate").GetDateTime() - after, TimeSpan.FromMinutes(59.9), TimeSpan.FromMinutes(60.1));
         Assert.Equal(HttpStatusCode.Forbidden, (await host.SendAsync(HttpMethod.Post, "/token/extend")).Status);
     }
 

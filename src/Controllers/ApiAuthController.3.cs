@@ -114,7 +114,7 @@ public partial class ApiAuthController : BaseTokenProtectedController
     {
         // Extends the token this request was authenticated with, so no token is taken from the
         // route.
-        return (await _tokenService.ExtendTokenExpiryAsync(RequestToken))
+        return (await _tokenService.ExtendTokenExpiryAsync(RequestToken, MetaData.Project, MetaData.AccountType))
             .AsActionResult();
     }
 

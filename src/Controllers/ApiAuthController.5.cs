@@ -196,7 +196,7 @@ namespace Jalvavik.Api.Auth.Identity.Controllers
         {
             // Extends the token that came with this request, so a caller can only extend its own
             // access.
-            var response = await _tokenService.ExtendTokenExpiryAsync(RequestToken);
+            var response = await _tokenService.ExtendTokenExpiryAsync(RequestToken, MetaData.Project, MetaData.AccountType);
 
             return response.AsActionResult();
         }

@@ -363,6 +363,11 @@ internal class ApiAccountService : IApiAccountService
         {
             return getAccountResult;
         }
+        // A key of another project is not found in this one.
+        if(getAccountResult.Response!.Project != project)
+        {
+            return ApiResponseFactory.Create(ResponseErrorCode.NotFound, T("ApiAccountService.ApiKeyNotFound"));
+        }
 
         var constraintsCheckResult          = (await ValidateConstraintsAsync(setterConstraints));
         if(!constraintsCheckResult.IsApiSuccess)
@@ -863,6 +868,14 @@ internal class ApiAccountService : IApiAccountService
 
     public async Task<IApiResponseMessage> AddWorkspaceLinkAsync(string accountId, string workspaceId)
     {         
+        // The workspace must exist and belong to the account's project.
+        var workspaceEntity = await _workspaceRepository.GetWorkspaceByIdAsync(workspaceId);
+        var accountEntity   = await _accountRepository.GetAccountByIdAsync(accountId);
+        if(workspaceEntity == null || accountEntity == null || workspaceEntity.ProjectId != accountEntity.ProjectId)
+        {
+            return ApiResponseFactory.Create(ResponseErrorCode.ValidationError, T("ApiAccountService.WorkspaceNotFound"));
+        }
+
         var links = await _workspaceLinkRepository.GetWorkspaceLinksByAccountIdAsync(new [] { accountId });
         if(links.Any(l => l.WorkspaceId.Equals(workspaceId, StringComparison.OrdinalIgnoreCase)))
         {
@@ -951,7 +964,8 @@ internal class ApiAccountService : IApiAccountService
         if(projectEntity != null)
         {
             var targetAccount       = await _accountRepository.GetAccountByIdWithLinkAsync(accountId);
-            if(targetAccount != null)
+            // An account of another project is not found in this one.
+            if(targetAccount != null && targetAccount.ProjectId == projectEntity.Id)
             {
                 var permissionEntity    = await _permissionRepository.GetPermissionByAccountIdAsync(targetAccount.Id);
                 if(permissionEntity == null)
@@ -1145,11 +1159,12 @@ internal class ApiAccountService : IApiAccountService
         var permissionsToInsert     = new List<PermissionEntity>(accountsRequest.Count);
         var credentialsToInsert     = new List<CredentialEntity>(accountsRequest.Count);
 
-        // 3. Triage duplicates vs new (cheap, single pass).
+        // 3. Triage duplicates vs new (cheap, single pass); an account met earlier in the batch
+        // joins the set, so a second copy counts as existing too.
         var newRequests             = new List<ApiCreateAccountRequest>(accountsRequest.Count);
         foreach(var accountRequest in accountsRequest)
         {
-            if(existingCompositeIds.Contains(accountRequest.GetCompositeId()))
+            if(!existingCompositeIds.Add(accountRequest.GetCompositeId()))
             {
                 result.AlreadyExistsAccounts.Add(accountRequest);
             }

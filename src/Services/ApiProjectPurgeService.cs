@@ -74,7 +74,7 @@ internal class ApiProjectPurgeService(
 			UpdatedAt = now
 		};
 		// The job row is written before the project is deactivated; if the update then fails, the
-		// pending row stays and a retry is rejected as already requested.
+		// error answer rolls back the request's unit of work, the pending row with it.
 		var succeeded = await purgeRepository.CreatePurgeAsync(purge) > 0;
 		// An inactive project is left as it is, and success then rests on the job insert alone.
 		if (succeeded && project.IsActive)

@@ -77,6 +77,8 @@ internal class ApiProjectService(
 	public async Task<IApiResponseMessage> DeleteProjectAsync(string id)
 	{
 		var affectedRows = await projectRepository.DeleteProjectAsync(id);
+		if (affectedRows > 0)
+			InvalidateAuthCachesForProject(metaDataCache, authInfoMemoryCache, id);
 		return ApiResponseFactory.Create(affectedRows > 0 ? Enums.ResponseErrorCode.Success : Enums.ResponseErrorCode.InternalError);
 	}
 	

@@ -162,11 +162,13 @@ namespace Jalvavik.Api.Auth.Identity.Services
         }
 
         /// <summary>
-        /// Extends account access token expiry to the next round from its original creation date
+        /// Extends account access token expiry by one period configured for its project and account type
         /// </summary>
         /// <param name="token">Token value</param>
+        /// <param name="projectName">The token's project name</param>
+        /// <param name="accountType">The token's account type</param>
         /// <returns>ApiAccessTokenResponse</returns>
-        public async Task<IApiResponse<ApiAccessTokenResponse>> ExtendTokenExpiryAsync(string token)
+        public async Task<IApiResponse<ApiAccessTokenResponse>> ExtendTokenExpiryAsync(string token, string projectName, AuthApiAccountType accountType)
         {
             if (!token.IsValidStr())
             {
@@ -190,11 +192,9 @@ namespace Jalvavik.Api.Auth.Identity.Services
             }
 
             DateTime previousExpireAt = tokenEntity.ExpiryDate;
-            // The extension is the token's whole current lifespan measured from CreatedAt, not the
-            // configured expiry. Created 10:00 and expiring 11:00, it moves to 12:00. Extended
-            // again, the lifespan is now 2 hours, so it moves to 14:00, and each extension doubles
-            // the span.
-            TimeSpan lifespan = tokenEntity.ExpiryDate - tokenEntity.CreatedAt;
+            // The extension is the configured expiry: expiring 11:00 with 60 minutes configured, it
+            // moves to 12:00, and extended again to 13:00.
+            TimeSpan lifespan = TimeSpan.FromMinutes(AuthConfigurator.GetTokenExpiryMinutes(projectName, accountType));
             tokenEntity.ExpiryDate += lifespan;
             tokenEntity.UpdatedAt = DateTime.Now;
             if (await _accessTokenRepository.UpdateAccessTokenAsync(tokenEntity) <= 0)

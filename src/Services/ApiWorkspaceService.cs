@@ -212,11 +212,15 @@ namespace Jalvavik.Api.Auth.Identity.Services
         /// <returns>IApiResponse</returns>
         public async Task<IApiResponseMessage> UpdateWorkspaceAsync(string id, ApiWorkspaceRequest request)
         {
-            // Renaming does not check for name clashes, so it can produce a duplicate name within
-            // a project, which the create methods refuse.
+            // Renaming follows the create methods' rule: a name is used once within a project.
             WorkspaceEntity workspace = await _workspaceRepository.GetWorkspaceByIdAsync(id);
             if (workspace != null)
             {
+                WorkspaceEntity exist = await _workspaceRepository.GetWorkspaceByNameAsync(workspace.ProjectId, request.Name);
+                if (exist != null && exist.Id != workspace.Id)
+                {
+                    return ApiResponseFactory.Create(ResponseErrorCode.ConflictOccured, TranslatorExtension.TranslateFmt("ApiWorkspaceService.WorkspaceAlreadyExist", request.Name));
+                }
                 workspace.Name = request.Name;
                 workspace.Description = request.Description;
                 workspace.UpdatedAt = DateTime.Now;

@@ -15,8 +15,8 @@ public interface IApiTokenService
     Task<IApiResponse<ApiAccessTokenResponse>> RefreshTokenAsync(string device, string projectName, string accountId, AuthApiAccountType accountType);
     Task<IApiResponse<ApiAccessTokenResponse>> ResolveTokenAsync(string token);
     /// <summary>
-    /// Pushes back the expiry of an existing token rather than issuing a new one.
+    /// Pushes back the expiry of an existing token by one configured period rather than issuing a new one.
     /// </summary>
-    Task<IApiResponse<ApiAccessTokenResponse>> ExtendTokenExpiryAsync(string token);
+    Task<IApiResponse<ApiAccessTokenResponse>> ExtendTokenExpiryAsync(string token, string projectName, AuthApiAccountType accountType);
     Task<IApiResponseMessage> RevokeTokenAsync(string token);
 }
