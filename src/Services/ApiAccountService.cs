@@ -363,11 +363,6 @@ internal class ApiAccountService : IApiAccountService
         {
             return getAccountResult;
         }
-        // A key of another project is not found in this one.
-        if(getAccountResult.Response!.Project != project)
-        {
-            return ApiResponseFactory.Create(ResponseErrorCode.NotFound, T("ApiAccountService.ApiKeyNotFound"));
-        }
 
         var constraintsCheckResult          = (await ValidateConstraintsAsync(setterConstraints));
         if(!constraintsCheckResult.IsApiSuccess)
