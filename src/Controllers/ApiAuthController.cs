@@ -331,7 +331,7 @@ namespace Jalvavik.Api.Auth.Identity.Controllers
         [HttpPost("account/{project}/own/targets")]
         [ProducesResponseType(typeof(IApiResponse<ApiTargetAccountTypesResponse>), StatusCodes.Status200OK)]
         [ApiRequireFeature(AuthFeatures.Accounts)]
-        public IActionResult ApiSetOwnTargetAccountTypes(string project)
+        public IActionResult ApiGetOwnTargetAccountTypes(string project)
         {
             // The same configurator lookup used by the list, create and type-change endpoints.
             // What it returns here is exactly what those endpoints accept.

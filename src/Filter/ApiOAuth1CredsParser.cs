@@ -109,8 +109,8 @@ namespace Jalvavik.Api.Auth.Identity.Filter
                 }
             }
 
-            if (!request.Query.TryGetValue("oauth_consumer_key", out StringValues key0) ||
-                !request.Query.TryGetValue("oauth_signature", out StringValues value0) ||
+            if (!request.Query.TryGetValue("oauth_consumer_key", out _) ||
+                !request.Query.TryGetValue("oauth_signature", out StringValues querySignature) ||
                 !request.Query.ContainsKey("oauth_signature_method")) return null;
 
             foreach (var q in request.Query)
@@ -118,7 +118,7 @@ namespace Jalvavik.Api.Auth.Identity.Filter
                 parameters[q.Key] = q.Value.ToString();
             }
 
-            signature = value0;
+            signature = querySignature;
             return parameters;
         }
 

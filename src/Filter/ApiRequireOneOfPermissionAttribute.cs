@@ -19,10 +19,10 @@ public class ApiRequireOneOfPermissionAttribute : BaseApiPermissionAttribute
     {
         foreach (var requiredPermission in targetPermissions)
         {
-            var isFormAllowed = PermissionObjectUtils.PermissionMatchesActionScope(metaData.Permissions, actionScope,
+            var permissionMatch = PermissionObjectUtils.PermissionMatchesActionScope(metaData.Permissions, actionScope,
                 [requiredPermission]);
 
-            if (isFormAllowed.match) return (true, isFormAllowed.message);
+            if (permissionMatch.match) return (true, permissionMatch.message);
         }
 
         // An empty list of target permissions always denies.

@@ -71,12 +71,12 @@ namespace Jalvavik.Api.Auth.Identity.Filter
                 return;
             }
 
-            var (metaData, timeString) = await metadataResolver.ResolveMetadataAsync(apiToken);
+            var (metaData, message) = await metadataResolver.ResolveMetadataAsync(apiToken);
 
 
             if (metaData == null)
             {
-                context.Result = ApiControllerResponses.ForbiddenResponse(timeString!);
+                context.Result = ApiControllerResponses.ForbiddenResponse(message!);
                 return;
             }
 

@@ -41,7 +41,7 @@ namespace Jalvavik.Api.Auth.Identity.Filter
                     context.Result = ApiControllerResponses.FatalResponse("BaseApiPermissionAttribute.UnexpectedHttpMethodCall".Translate());
                     return;
                 }
-                var (isAllowed, allowanceTimeOp) = IsAllowedForPermissions(metaData, _targetPermissions, actionScope);
+                var (isAllowed, message) = IsAllowedForPermissions(metaData, _targetPermissions, actionScope);
 
                 // The decision is audited before the result is set, so denials are recorded too;
                 // the publisher swallows its own failures, so auditing cannot change the outcome.
@@ -52,13 +52,13 @@ namespace Jalvavik.Api.Auth.Identity.Filter
                     metaData: metaData,
                     permission: string.Join(",", _targetPermissions),
                     decision: isAllowed ? AuditDecision.Allowed : AuditDecision.Denied,
-                    reason: isAllowed ? null : allowanceTimeOp,
+                    reason: isAllowed ? null : message,
                     tags: BuildPermissionTags(context, actionScope));
 
                 // Leaving Result unset lets the action run.
                 if (!isAllowed)
                 {
-                    context.Result = ApiControllerResponses.ForbiddenResponse(allowanceTimeOp!);
+                    context.Result = ApiControllerResponses.ForbiddenResponse(message!);
                     return;
                 }
             }

@@ -37,7 +37,7 @@ public abstract class BaseTokenAuthFilterAttribute : ApiContextFilterAttribute
 
         // A false return means no token was found in the request, so the caller gets Forbidden
         // rather than Unauthorized.
-        if (!GetToken(context, out var apitoken))
+        if (!GetToken(context, out var apiToken))
         {
             context.Result = ApiControllerResponses.ForbiddenResponse("Access creds missing");
             return;
@@ -53,7 +53,7 @@ public abstract class BaseTokenAuthFilterAttribute : ApiContextFilterAttribute
             return;
         }
         
-        var metadataResponse = await tokenResolver.ResolveMetadataAsync(apitoken);
+        var metadataResponse = await tokenResolver.ResolveMetadataAsync(apiToken);
 
         // Item1 null means the token is unknown; Item2 carries the reason shown to the caller.
         if (metadataResponse.Item1 == null)

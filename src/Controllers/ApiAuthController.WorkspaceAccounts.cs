@@ -27,10 +27,10 @@ namespace Jalvavik.Api.Auth.Identity.Controllers
             [FromQuery(Name = "accountType")] string? accountType = null
             )
         {
-            var selCombination = _authConfigurator.GetTargetAccountTypesFor(project, MetaData.AccountType)
+            var targetAccountType = _authConfigurator.GetTargetAccountTypesFor(project, MetaData.AccountType)
                 .FirstOrDefault(type => !accountType.IsValidStr() || accountType!.Equals(type.ToString(), StringComparison.OrdinalIgnoreCase));
 
-            if (selCombination == null)
+            if (targetAccountType == null)
             {
                 throw new Core.Exceptions.ApiBadRequestException("Invalid account type");
             }
@@ -41,16 +41,14 @@ namespace Jalvavik.Api.Auth.Identity.Controllers
                 EntityState = AuthOperationEntityState.New,
                 TargetAccountId = null,
                 ProjectName = project,
-                AccountType = selCombination,
+                AccountType = targetAccountType,
                 Constraints = new[] {
                     (SetterConstrainType.SetterHasProject, project),
                     (SetterConstrainType.SetterHasWorkspace, workspace)
                 }
             };
 
-            var result = await _accountService.CreateAccountAsync(project, selCombination, ApiCreateAccountWithLinkRequest.FromAccount(request, new[] { workspace }), constraints);
-
-            return result.AsActionResult();
+            return (await _accountService.CreateAccountAsync(project, targetAccountType, ApiCreateAccountWithLinkRequest.FromAccount(request, new[] { workspace }), constraints)).AsActionResult();
         }
 
 

@@ -243,7 +243,7 @@ public partial class ApiAuthController : BaseTokenProtectedController
                 "ApiAuthController.ApiGetPermissionsForAccount",
                 "ApiAuthController.ApiSetPermissionsForAccount",
                 "ApiAuthController.ApiSetOwnAccountCredentials",
-                "ApiAuthController.ApiSetOwnTargetAccountTypes",
+                "ApiAuthController.ApiGetOwnTargetAccountTypes",
                 "ApiAuthController.ApiCreateWorkspaceAccount",
                 "ApiAuthController.ApiAttachWorkspace",
             ],
