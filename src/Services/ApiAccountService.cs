@@ -122,7 +122,7 @@ internal class ApiAccountService : IApiAccountService
     {
         var accountEntity = await _accountRepository.GetAccountByIdAsync(accountId);
 
-        if(((ResponseErrorCode)(accountEntity == null ? ResponseErrorCode.NotFound : ResponseErrorCode.Success)).IsSuccess() && accountEntity != null)
+        if((accountEntity == null ? ResponseErrorCode.NotFound : ResponseErrorCode.Success).IsSuccess() && accountEntity != null)
         {
             return await GetCompleteAccountResponseAsync(accountEntity);
         }
@@ -140,7 +140,7 @@ internal class ApiAccountService : IApiAccountService
         {
             var accountEntity = await _accountRepository.GetAccountByPseudoAsync(projectEntity.Id, pseudo);
 
-            if(((ResponseErrorCode)(accountEntity == null ? ResponseErrorCode.NotFound : ResponseErrorCode.Success)).IsSuccess() && accountEntity != null)
+            if((accountEntity == null ? ResponseErrorCode.NotFound : ResponseErrorCode.Success).IsSuccess() && accountEntity != null)
             {
                 return await GetCompleteAccountResponseAsync(accountEntity);
             }
@@ -167,7 +167,7 @@ internal class ApiAccountService : IApiAccountService
         // A null project id searches API keys across every project.
         var accountEntity = await _accountRepository.GetAccountByPseudoAsync(null, apiKey);
 
-        if(((ResponseErrorCode)(accountEntity == null ? ResponseErrorCode.NotFound : ResponseErrorCode.Success)).IsSuccess() && accountEntity != null)
+        if((accountEntity == null ? ResponseErrorCode.NotFound : ResponseErrorCode.Success).IsSuccess() && accountEntity != null)
         {
             return await GetCompleteAccountResponseAsync(accountEntity);
         }
@@ -431,14 +431,14 @@ internal class ApiAccountService : IApiAccountService
         // A new salt is made for every new password, so two accounts with the same password store
         // different hashes.
         string salt     = TokensUtil.GenerateSalt(16);
-        string hashed2  = TokensUtil.Hash(accountId + "-" + password, salt);
+        string newPasswordHash = TokensUtil.Hash(accountId + "-" + password, salt);
 
         var credentialEntity                    = new CredentialEntity
         {
             Id              = Guid.NewGuid().ToString(),
             AccountId       = accountId,
             IsActive        = true,
-            Password        = hashed2,
+            Password        = newPasswordHash,
             Salt            = salt,
             CreatedAt       = DateTime.Now,
             UpdatedAt       = DateTime.Now
@@ -788,19 +788,19 @@ internal class ApiAccountService : IApiAccountService
         // Look up grants from the permission map
         AuthConfigurator.GetPermissionMap(projectName).TryGetValue(accountType, out var grants);
 
-        var result2 = new Dictionary<string, string>();
+        var mask = new Dictionary<string, string>();
         foreach (var key in permissions.Keys)
         {
             // A permission that API actions declare gets its mask from the union of their scopes,
             // in CRUD order. For example, scopes {'U','C'} give "CU". Otherwise the configured
             // grant is used, or "" when there is none.
             if (declaredScope.TryGetValue(key, out var scopes))
-                result2[key] = new string("CRUD".Where(scopes.Contains).ToArray());
+                mask[key] = new string("CRUD".Where(scopes.Contains).ToArray());
             else
-                result2[key] = grants != null && grants.TryGetValue(key, out var g) ? g : "";
+                mask[key] = grants != null && grants.TryGetValue(key, out var g) ? g : "";
         }
 
-        return result2;
+        return mask;
     }
 
     /// <summary>
@@ -1366,7 +1366,7 @@ internal class ApiAccountService : IApiAccountService
             string key = setterConstraints.EntityState == AuthOperationEntityState.Existing
                 ? "ApiAccountService.NotAllowedToModifyTargetAccount"
                 : "ApiAccountService.NotAllowedToCreateAccount";
-            return ApiResponseFactory.Create(ResponseErrorCode.InvalidCredentials, TF(key, ((object)targetAccountType).ToString()!));
+            return ApiResponseFactory.Create(ResponseErrorCode.InvalidCredentials, TF(key, targetAccountType.ToString()));
         }
 
         // Evaluate declared constraints

@@ -63,7 +63,7 @@ namespace Jalvavik.Api.Auth.Identity.Services
 		{
 			var account = await RequestValidAccountForStandardLoginAsync(project, request.Pseudo);
 
-			var authResult = await ValideAccountLoginAsync(account, request.Device, request.Password);
+			var authResult = await ValidateAccountLoginAsync(account, request.Device, request.Password);
 
 			return ApiResponseFactory.Create(ResponseErrorCode.Success, authResult);
 		}
@@ -217,7 +217,7 @@ namespace Jalvavik.Api.Auth.Identity.Services
         /// Credentials are checked before a token is issued, so a wrong password never produces a
         /// token.
         /// </summary>
-        private async Task<ApiAuthResponse> ValideAccountLoginAsync(ApiCompleteAccountResponse account, string device, string password)
+        private async Task<ApiAuthResponse> ValidateAccountLoginAsync(ApiCompleteAccountResponse account, string device, string password)
         {
 			var checkAccount = await _accountService.CheckAccountCredentialsAsync(account.AccountId, password);
             if (!checkAccount.IsApiSuccess) throw new ApiUnauthorizedException(checkAccount.Message);
@@ -390,10 +390,9 @@ namespace Jalvavik.Api.Auth.Identity.Services
 		/// </summary>
 		private async Task<IEnumerable<ApiProjectLinkResponse>> GetLinkedProjectsAsync(string email)
 		{
-			var linkedProjects = email.IsValidStr()
+			return email.IsValidStr()
 				? await _accountService.GetLinkedProjectsByEmailAsync(email)
 				: [];
-			return linkedProjects;
 		}
 		#endregion
 	}

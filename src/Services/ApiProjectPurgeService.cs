@@ -87,7 +87,7 @@ internal class ApiProjectPurgeService(
 		if (!succeeded)
 			return ApiResponseFactory.Create<ApiProjectPurgeResponse>(Enums.ResponseErrorCode.InternalError, TranslatorExtension.Translate("ApiProjectPurgeService.FailedToUpdatePurge"));
 
-		//#39: the deactivation must take effect immediately, so evict the cached auth metadata/info.
+		// The deactivation must take effect immediately, so evict the cached auth metadata/info.
 		ApiProjectService.InvalidateAuthCachesForProject(metaDataCache, authInfoMemoryCache, project.Id);
 
 		return ApiResponseFactory.Create(Enums.ResponseErrorCode.Success, ToResponse(purge));

@@ -20,7 +20,7 @@ internal class ApiProjectService(
 	IApiMemoryCache<string, IAuthContextMetaData> metaDataCache,
 	IApiMemoryCache<string, ApiAuthResponse> authInfoMemoryCache) : IApiProjectService
 {
-	// Deactivation must not wait for the cached entries to expire (#39): every cached auth
+	// Deactivation must not wait for the cached entries to expire: every cached auth
 	// metadata/response entry of the project is evicted.
 	internal static void InvalidateAuthCachesForProject(
 		IApiMemoryCache<string, IAuthContextMetaData> metaDataCache,

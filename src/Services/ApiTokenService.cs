@@ -8,7 +8,6 @@ using Jalvavik.Api.Core.Enums;
 using Jalvavik.Api.Core.Exceptions;
 using Jalvavik.Api.Core.Response;
 using Jalvavik.Api.Core.Response.Factory;
-using Jalvavik.Api.Core.Types;
 using Jalvavik.Core.Extensions;
 using Jalvavik.Core.Mapper;
 using Jalvavik.Core.Utils;
@@ -54,7 +53,7 @@ namespace Jalvavik.Api.Auth.Identity.Services
         /// Removes the token entity of an account from cache
         /// </summary>
         /// <param name="token">Token value to remove from cache</param>
-        private void InvalidateAuthInfoCacheForAccount(string token)
+        private void InvalidateAuthInfoCacheForToken(string token)
         {
             // Both caches are keyed by the raw token value, so each must be cleared or the other
             // keeps serving the old entry.
@@ -97,12 +96,12 @@ namespace Jalvavik.Api.Auth.Identity.Services
                     token.ExpiryDate = DateTime.Now.AddMinutes(willExpireInMinutes);
                     using (MonitoringLogContext.PushProperties(("previousExpireAt", previousExpireAt), ("minutesToExpire", minutesToExpire), ("willExpireInMinutes", willExpireInMinutes), ("expiresAt", token.ExpiryDate.ToString())))
                     {
-                        _monitoringService.LogDebug("Refreshing token for account {accountId} of type {accountType}", accountId, ((TypedString)accountType).Value);
+                        _monitoringService.LogDebug("Refreshing token for account {accountId} of type {accountType}", accountId, accountType.Value);
                     }
 
                     // This must run before the token value is replaced, because the caches are
                     // keyed by the old value and could not be found afterwards.
-                    InvalidateAuthInfoCacheForAccount(token.Token);
+                    InvalidateAuthInfoCacheForToken(token.Token);
 
                     token.Token = TokenGenerator.GenerateAccountToken();
                     // Zero affected rows is treated as fatal. The caches are already cleared, so
@@ -158,7 +157,7 @@ namespace Jalvavik.Api.Auth.Identity.Services
                 return ApiResponseFactory.Create<ApiAccessTokenResponse>(ResponseErrorCode.InvalidAccessToken, TranslatorExtension.Translate("ApiTokenService.AccessTokenExpired"));
             }
             ApiAccessTokenResponse result = _apiMapper.MapFromModel<ApiAccessTokenResponse, AccessTokenEntity>(tokenEntity);
-            return ApiResponseFactory.Create(ResponseErrorCode.None, (ApiAccessTokenResponse)result);
+            return ApiResponseFactory.Create(ResponseErrorCode.None, result);
         }
 
         /// <summary>
@@ -209,10 +208,10 @@ namespace Jalvavik.Api.Auth.Identity.Services
 
             // Cleared only after a successful update, so a failed update leaves the cached entry
             // in place.
-            InvalidateAuthInfoCacheForAccount(token);
+            InvalidateAuthInfoCacheForToken(token);
 
             ApiAccessTokenResponse result = _apiMapper.MapFromModel<ApiAccessTokenResponse, AccessTokenEntity>(tokenEntity);
-            return ApiResponseFactory.Create(ResponseErrorCode.None, (ApiAccessTokenResponse)result);
+            return ApiResponseFactory.Create(ResponseErrorCode.None, result);
         }
 
         /// <summary>
@@ -232,7 +231,7 @@ namespace Jalvavik.Api.Auth.Identity.Services
                     await _accessTokenRepository.DeleteAccessTokenAsync(accessToken.Id);
                 }
 
-                InvalidateAuthInfoCacheForAccount(token);
+                InvalidateAuthInfoCacheForToken(token);
             }
 
             return ApiResponseFactory.Create(ResponseErrorCode.None);
