@@ -21,7 +21,7 @@ namespace Jalvavik.Api.Auth.Identity.Repository
         }
         public async Task<ApiStatsEntity> ApiGetCountsAsync()
         {
-            var result = await _unitOfWork.ReadAsync(async transaction =>
+            return await _unitOfWork.ReadAsync(async transaction =>
             {
                 // Accounts are counted per project from Account and per workspace from distinct
                 // WorkspaceLink accounts, so an account linked twice to one workspace counts once
@@ -74,7 +74,7 @@ namespace Jalvavik.Api.Auth.Identity.Repository
                 var projectDictionary = new Dictionary<string, ApiProjectStatsEntity>();
 
                 // Map the result sets
-                var result = await transaction.QueryAsync<ApiProjectStatsEntity, ApiWorkspaceStatsEntity, ApiProjectStatsEntity>(
+                await transaction.QueryAsync<ApiProjectStatsEntity, ApiWorkspaceStatsEntity, ApiProjectStatsEntity>(
                     sql,
                     (project, workspace) =>
                     {
@@ -104,7 +104,6 @@ namespace Jalvavik.Api.Auth.Identity.Repository
                 // the same project once per row.
                 return new ApiStatsEntity{Projects=projectDictionary.Values.ToList()};
             });
-            return result;
         }
     }
 }

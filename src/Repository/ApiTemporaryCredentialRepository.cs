@@ -20,22 +20,20 @@ namespace Jalvavik.Api.Auth.Identity.Repository
 
         public async Task<IEnumerable<TemporaryCredentialEntity>> GetAllByAccountIdAsync(string accountId)
         {
-            var result = await _unitOfWork.ReadAsync(async transaction =>
+            return await _unitOfWork.ReadAsync(async transaction =>
             {
                 // Returns an empty sequence, not null, when the account has no credentials.
                 return await transaction.QueryAsync<TemporaryCredentialEntity>("SELECT * FROM TemporaryCredential WHERE AccountId = @AccountId", new { AccountId = accountId });
             });
-            return result;
         }
 
         public async Task<TemporaryCredentialEntity?> GetByIdAsync(string id)
         {
-            var result = await _unitOfWork.ReadAsync(async transaction =>
+            return await _unitOfWork.ReadAsync(async transaction =>
             {
                 // Yields null when no credential has this id.
                 return await transaction.QueryFirstOrDefaultAsync<TemporaryCredentialEntity?>("SELECT * FROM TemporaryCredential WHERE Id = @Id", new { Id = id });
             });
-            return result;
         }
 
         /// <summary>
@@ -48,21 +46,19 @@ namespace Jalvavik.Api.Auth.Identity.Repository
             INSERT INTO TemporaryCredential (Id, AccountId, Label, Password, Salt, ExpiresAt, CreatedAt, UpdatedAt)
             VALUES (@Id, @AccountId, @Label, @Password, @Salt, @ExpiresAt, @CreatedAt, @UpdatedAt)";
 
-            var result = await _unitOfWork.WriteAsync(async transaction =>
+            return await _unitOfWork.WriteAsync(async transaction =>
             {
                 return await transaction.ExecuteAsync(query, entity);
             });
-            return result;
         }
 
         public async Task<int> DeleteByIdAsync(string id)
         {
             var query = "DELETE FROM TemporaryCredential WHERE Id = @Id";
-            var result = await _unitOfWork.WriteAsync(async transaction =>
+            return await _unitOfWork.WriteAsync(async transaction =>
             {
                 return await transaction.ExecuteAsync(query, new { Id = id });
             });
-            return result;
         }
 
         /// <summary>
@@ -71,11 +67,10 @@ namespace Jalvavik.Api.Auth.Identity.Repository
         public async Task<int> DeleteByAccountIdAsync(string accountId)
         {
             var query = "DELETE FROM TemporaryCredential WHERE AccountId = @AccountId";
-            var result = await _unitOfWork.WriteAsync(async transaction =>
+            return await _unitOfWork.WriteAsync(async transaction =>
             {
                 return await transaction.ExecuteAsync(query, new { AccountId = accountId });
             });
-            return result;
         }
     }
 }

@@ -22,7 +22,7 @@ namespace Jalvavik.Api.Auth.Identity.Repository
 
         public async Task<WorkspaceLinkEntity?> GetWorkspaceLinkByIdAsync(string id)
         {
-            var result = await _unitOfWork.ReadAsync(async transaction =>
+            return await _unitOfWork.ReadAsync(async transaction =>
             {
                 // Inner join: a link whose workspace row is missing is not returned.
                 var query = @"
@@ -33,12 +33,11 @@ namespace Jalvavik.Api.Auth.Identity.Repository
                 // Yields null when no link has this id or its workspace is gone.
                 return await transaction.QueryFirstOrDefaultAsync<WorkspaceLinkEntity?>(query, new { Id = id });
             });
-            return result;
         }
 
         public async Task<IEnumerable<WorkspaceLinkEntity>> GetWorkspaceLinksByWorkspaceIdAsync(params string[] workspaceIds)
         {
-            var result = await _unitOfWork.ReadAsync(async transaction =>
+            return await _unitOfWork.ReadAsync(async transaction =>
             {
                 // Builds one placeholder per id so the list travels as parameters, not as SQL
                 // text.
@@ -51,7 +50,6 @@ namespace Jalvavik.Api.Auth.Identity.Repository
                     WHERE wl.WorkspaceId IN ({inClause})";
                 return await transaction.QueryAsync<WorkspaceLinkEntity>(query, parameters);
             });
-            return result;
         }
 
         /// <summary>
@@ -59,7 +57,7 @@ namespace Jalvavik.Api.Auth.Identity.Repository
         /// </summary>
         public async Task<IEnumerable<WorkspaceLinkEntity>> GetWorkspaceLinksByAccountIdAsync(params string[] accountIds)
         {
-            var result = await _unitOfWork.ReadAsync(async transaction =>
+            return await _unitOfWork.ReadAsync(async transaction =>
             {
                 var (inClause, parameters) = SqlExtensions.BuildInClause(accountIds);
                 var query = $@"
@@ -69,7 +67,6 @@ namespace Jalvavik.Api.Auth.Identity.Repository
                 WHERE wl.AccountId IN ({inClause})";
                 return await transaction.QueryAsync<WorkspaceLinkEntity>(query, parameters);
             });
-            return result;
         }
 
         public async Task<int> CreateWorkspaceLinkAsync(WorkspaceLinkEntity workspaceLink)
@@ -77,11 +74,10 @@ namespace Jalvavik.Api.Auth.Identity.Repository
             var query = @"
             INSERT INTO WorkspaceLink (Id, WorkspaceId, AccountId, CreatedAt, UpdatedAt)
             VALUES (@Id, @WorkspaceId, @AccountId, @CreatedAt, @UpdatedAt)";
-            var result = await _unitOfWork.WriteAsync(async transaction =>
+            return await _unitOfWork.WriteAsync(async transaction =>
             {
                 return await transaction.ExecuteAsync(query, workspaceLink);
             });
-            return result;
         }
 
         /// <summary>
@@ -90,7 +86,7 @@ namespace Jalvavik.Api.Auth.Identity.Repository
         /// </summary>
         public async Task<int> BatchCreateWorkspaceLinkAsync(IEnumerable<WorkspaceLinkEntity> workspaceLinks)
         {
-            var result = await _unitOfWork.WriteAsync(async transaction =>
+            return await _unitOfWork.WriteAsync(async transaction =>
             {
                 return await BulkInsertHelper.ExecuteMultiRowInsertAsync(
                     transaction,
@@ -109,17 +105,15 @@ namespace Jalvavik.Api.Auth.Identity.Repository
                     }
                 );
             });
-            return result;
         }
 
         public async Task<int> DeleteWorkspaceLinkAsync(string id)
         {
             var query = "DELETE FROM WorkspaceLink WHERE Id = @Id";
-            var result = await _unitOfWork.WriteAsync(async transaction =>
+            return await _unitOfWork.WriteAsync(async transaction =>
             {
                 return await transaction.ExecuteAsync(query, new { Id = id });
             });
-            return result;
         }
     }
 }

@@ -20,23 +20,21 @@ namespace Jalvavik.Api.Auth.Identity.Repository
 
         public async Task<IEnumerable<WorkspaceEntity>> GetAllWorkspacesAsync(string projectId)
         {
-            var result = await _unitOfWork.ReadAsync(async transaction =>
+            return await _unitOfWork.ReadAsync(async transaction =>
             {
                 // Returns an empty sequence when the project has no workspaces.
                 return await transaction.QueryAsync<WorkspaceEntity>("SELECT * FROM Workspace WHERE ProjectId = @ProjectId",
                     new { ProjectId = projectId });
             });
-            return result;
         }
 
         public async Task<WorkspaceEntity?> GetWorkspaceByIdAsync(string id)
         {
-            var result = await _unitOfWork.ReadAsync(async transaction =>
+            return await _unitOfWork.ReadAsync(async transaction =>
             {
                 return await transaction.QueryFirstOrDefaultAsync<WorkspaceEntity>("SELECT * FROM Workspace WHERE Id = @Id",
                     new { Id = id });
             });
-            return result;
         }
 
         /// <summary>
@@ -45,12 +43,11 @@ namespace Jalvavik.Api.Auth.Identity.Repository
         /// </summary>
         public async Task<WorkspaceEntity?> GetWorkspaceByNameAsync(string projectId, string name)
         {
-            var result = await _unitOfWork.ReadAsync(async transaction =>
+            return await _unitOfWork.ReadAsync(async transaction =>
             {
                 return await transaction.QueryFirstOrDefaultAsync<WorkspaceEntity>("SELECT * FROM Workspace WHERE Name = @Name AND ProjectId = @ProjectId",
                     new { Name = name, ProjectId = projectId });
             });
-            return result;
         }
 
         public async Task<int> CreateWorkspaceAsync(WorkspaceEntity workspace)
@@ -59,11 +56,10 @@ namespace Jalvavik.Api.Auth.Identity.Repository
             // be set by the caller.
             var query = @"INSERT INTO Workspace (Id, ProjectId, Name, Description, IsActive, CreatedAt, UpdatedAt) VALUES (@Id, @ProjectId, @Name, @Description, @IsActive, @CreatedAt, @UpdatedAt)";
 
-            var result = await _unitOfWork.WriteAsync(async transaction =>
+            return await _unitOfWork.WriteAsync(async transaction =>
             {
                 return await transaction.ExecuteAsync(query, workspace);
             });
-            return result;
         }
 
         /// <summary>
@@ -74,11 +70,10 @@ namespace Jalvavik.Api.Auth.Identity.Repository
         {
             var query = @"UPDATE Workspace SET ProjectId = @ProjectId, Name = @Name, Description = @Description, IsActive = @IsActive, UpdatedAt = @UpdatedAt WHERE Id = @Id";
 
-            var result = await _unitOfWork.WriteAsync(async transaction =>
+            return await _unitOfWork.WriteAsync(async transaction =>
             {
                 return await transaction.ExecuteAsync(query, workspace);
             });
-            return result;
         }
 
         /// <summary>
@@ -86,11 +81,10 @@ namespace Jalvavik.Api.Auth.Identity.Repository
         /// </summary>
         public async Task<int> DeleteWorkspaceAsync(string id)
         {
-            var result = await _unitOfWork.WriteAsync(async transaction =>
+            return await _unitOfWork.WriteAsync(async transaction =>
             {
                 return await transaction.ExecuteAsync("DELETE FROM Workspace WHERE Id = @Id", new { Id = id });
             });
-            return result;
         }
     }
 }

@@ -38,9 +38,7 @@ namespace Jalvavik.Api.Auth.Identity.Repository
                 }
 
                 string fullQuery = queryHeader + " " + string.Join(", ", valueRows);
-                var result = await transaction.ExecuteAsync(fullQuery, parametersList);
-
-                totalInserted += result;
+                totalInserted += await transaction.ExecuteAsync(fullQuery, parametersList);
             }
 
             return totalInserted;

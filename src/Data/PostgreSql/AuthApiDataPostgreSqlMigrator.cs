@@ -17,7 +17,7 @@ internal class AuthApiDataPostgreSqlMigrator : BaseDapperPostgreSqlDataMigrator
     /// Renaming this table would make already-applied steps look unapplied, so every case would run
     /// again against an existing schema.
     /// </summary>
-    public override string MigrationTableName => $"AuthMigrationHistory";
+    public override string MigrationTableName => "AuthMigrationHistory";
 
     /// <summary>
     /// Cases are added in the order they must run; later steps depend on earlier ones, e.g. the
