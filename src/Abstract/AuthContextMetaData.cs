@@ -63,17 +63,17 @@ public class AuthContextMetaData : IAuthContextMetaData
         // name with the first hit returned.
         if (workspaceRef.IsValidUUID())
         {
-            var wrkspEntity = LinkedWorkspaces.FirstOrDefault(w => w.WorkspaceId == workspaceRef);
-            if (wrkspEntity is null)
+            var workspace = LinkedWorkspaces.FirstOrDefault(w => w.WorkspaceId == workspaceRef);
+            if (workspace is null)
                 throw new ApiForbiddenException($"WorkspaceId: {workspaceRef} is not linked to account");
-            return wrkspEntity;
+            return workspace;
         }
         else
         {
-            var wrkspEntity = LinkedWorkspaces.FirstOrDefault(w => w.WorkspaceName == workspaceRef);
-            if (wrkspEntity is null)
+            var workspace = LinkedWorkspaces.FirstOrDefault(w => w.WorkspaceName == workspaceRef);
+            if (workspace is null)
                 throw new ApiForbiddenException($"Workspace: {workspaceRef} is not linked to account");
-            return wrkspEntity;
+            return workspace;
         }
     }
 }

@@ -133,7 +133,7 @@ public abstract class BasApiAuthConfigurator<TPermissions>: IApiAuthConfigurator
         return !errorMessage.IsValidStr();
     }
 
-    public object EnrichPermissionContent(string json, string overrideJson, bool strictCompare, bool excludPermissionsForNonProjectAdmin)
+    public object EnrichPermissionContent(string json, string overrideJson, bool strictCompare, bool excludePermissionsForNonProjectAdmin)
     {
         var permissions = StringUtils.ParsePermissions(json, strictCompare);
         var overridePermissions = StringUtils.ParsePermissions(overrideJson, strictCompare);
@@ -146,7 +146,7 @@ public abstract class BasApiAuthConfigurator<TPermissions>: IApiAuthConfigurator
 
         // Only non-project-admins lose the excluded permissions, and only when the caller asks for
         // it.
-        var excludedPermissionsFromEnrichment = excludPermissionsForNonProjectAdmin && !isProjectAdmin
+        var excludedPermissionsFromEnrichment = excludePermissionsForNonProjectAdmin && !isProjectAdmin
             ? this.ExcludedPermissionsFromEnrichment
             : Array.Empty<string>();
 
@@ -177,11 +177,11 @@ public abstract class BasApiAuthConfigurator<TPermissions>: IApiAuthConfigurator
         if (excludedPermissionsFromEnrichment.Any()){
             return JsonSerializer.Deserialize<dynamic>(response) ?? throw new ApiFatalException("Unable to parse updated permission json");
         }else{
-            var new_var = JsonSerializer.Deserialize<TPermissions>(response);
-            if (new_var is null){
+            var typedPermissions = JsonSerializer.Deserialize<TPermissions>(response);
+            if (typedPermissions is null){
                 throw new ApiFatalException("Unable to parse updated permission json");
             }else{
-                return new_var;
+                return typedPermissions;
             }
         }
     }

@@ -172,9 +172,9 @@ public abstract class BaseApiAuthConfigurator<TPermissions> : IApiAuthConfigurat
                 continue;
             }
 
-            if (jsonPermissions.TryGetValue(permission.ToLower(), out var value1))
+            if (jsonPermissions.TryGetValue(permission.ToLower(), out var jsonValue))
             {
-                result.Add(permission, value1);
+                result.Add(permission, jsonValue);
                 continue;
             }
 

@@ -10,25 +10,25 @@ static class ObjectUtils
     /// </summary>
     public static (bool, string) PermissionMatchesActionScope(this object permissions, string actionScope, params string[] targetPermissions)
     {
-        foreach (var targetP in targetPermissions)
+        foreach (var targetPermission in targetPermissions)
         {
-            var property = permissions.GetType().GetProperty(targetP);
+            var property = permissions.GetType().GetProperty(targetPermission);
 
             if (property == null)
             {
-                return (false, $"Permission with the name {targetP} not found");
+                return (false, $"Permission with the name {targetPermission} not found");
             }
 
             var scope = property.GetValue(permissions, null)?.ToString() ?? string.Empty;
 
             if (!scope.IsValidStr())
             {
-                return (false, $"Invalid Access level, missing rights: {targetP}");
+                return (false, $"Invalid Access level, missing rights: {targetPermission}");
             }
 
             if (scope.Length < actionScope.Length)
             {
-                return (false, $"Invalid Access level, missing rights: {targetP}");
+                return (false, $"Invalid Access level, missing rights: {targetPermission}");
             }
 
             // Order and duplicates are ignored; only membership counts.

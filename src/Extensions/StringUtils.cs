@@ -13,8 +13,7 @@ namespace Jalvavik.Api.Auth.Identity.Extensions
 
             if (json.IsValidStr())
             {
-                var jsonDocumentOptions = new JsonDocumentOptions();
-                using var document = JsonDocument.Parse(json, jsonDocumentOptions);
+                using var document = JsonDocument.Parse(json);
                 var element = document.RootElement;
 
                 foreach (var prop in element.EnumerateObject())
